@@ -4,7 +4,7 @@ using System.Linq;
 using System.Collections.Generic;
 using System;
 
-public abstract class LevelControlBase : MonoBehaviour
+public abstract partial class LevelControlBase : MonoBehaviour
 {
 	protected virtual void Awake()
 	{
