@@ -1,0 +1,29 @@
+using System;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// Each test plays from the start of the game, as the host does, on a profile of its own.
+public abstract class Play
+{
+	protected Play()
+	{
+		Environment.SetEnvironmentVariable("GAME_PREFS", Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N") + ".txt"));
+	}
+
+	protected static string Start(string scene)
+	{
+		Program.Start(scene);
+		return Program.Show();
+	}
+
+	// Runs the host's commands, one a line, and returns what `show` prints afterwards.
+	protected static string Run(params string[] commands)
+	{
+		foreach (var command in commands)
+			Program.Run(command);
+		return Program.Show();
+	}
+}
