@@ -189,7 +189,7 @@ public abstract partial class LevelControlBase:MonoBehaviour {
 	/// <param name='localPos'>A position where to draw the marker.</param>
 	/// <param name='size'>The individual size of the marker relative to the prefab size.</param>
 	/// <param name='putDecalOnSurface'><c>TRUE</c>If the decal will be set on the platform's height, otherwise it will be show as given.</param>
-	protected bool MarkWithShadow(ShadowPriority priority, Vector3 localPos, bool putOnSurface, float size) {
+	protected bool MarkWithShadow(ShadowPriority priority, Vector3 localPos, bool putOnSurface = true, float size = EntitySizeHalf) {
 		if (size <= 0) {
 			return true;
 		}
@@ -266,7 +266,7 @@ public abstract partial class LevelControlBase:MonoBehaviour {
 	/// Quest targets will only be shown if global QuestActive is true, the item's entity type equals with the global QuestCurrentItem,
 	/// the item is not NULL and either MarkerQuestItemPrototype is set or not, but the ring decals limit was not reached yet.
 	/// </remarks>
-	protected bool MarkIfQuestItem(Transform item, float size /*in multiplication*/) {
+	protected bool MarkIfQuestItem(Transform item, float size = 1.5f /*in multiplication*/) {
 		if (!item || !QuestActive || GetQuestEntityType(item) != QuestCurrentItem) {
 			return false;
 		}
@@ -328,7 +328,7 @@ public abstract partial class LevelControlBase:MonoBehaviour {
 	/// <param name='putOnSurface'>If set to <c>true</c>, the marker will be put on the platform surface, put if set to <c>false</c>.</param>
 	/// <param name='size'>The size multiplication of the prefab to that also the respective platform extent will be applied.</param>
 	/// <param name='critical'>A value between 0 and 1; Lower values make the Danger flickering, closer to 0 gets faster.</param>
-	protected bool MarkAsDangerous(Vector3 localPos, bool putDecalOnSurface, float size, float critical) {
+	protected bool MarkAsDangerous(Vector3 localPos, bool putDecalOnSurface, float size, float critical = 0f) {
 		if (MarkerDangerPrototype) {
 			if (markersRegistered[2] < 16) {
 				markers[2,markersRegistered[2]++] = new Decal(localPos, size, critical);
@@ -355,7 +355,7 @@ public abstract partial class LevelControlBase:MonoBehaviour {
 	/// <param name='putDecalOnSurface'>If set to <c>true</c>, the marker will be put on the platform surface, put if set to <c>false</c>.</param>
 	/// <param name='size'>The size multiplication of the prefab to that also the respective platform extent will be applied.</param>
 	/// <param name='critical'>A value between 0 and 1; Lower values make the spot flickering, closer to 0 gets faster.</param>
-	protected bool MarkSpot(Vector3 localPos, bool putOnSurface, float size, float critical /*between 0 to 1f*/) {
+	protected bool MarkSpot(Vector3 localPos, bool putOnSurface, float size, float critical = 0f /*between 0 to 1f*/) {
 		if (MarkerSpotPrototype) {
 			if (markersRegistered[1] < 16) {
 				if (putOnSurface) {
@@ -560,7 +560,7 @@ public abstract partial class LevelControlBase:MonoBehaviour {
 	/// <remarks>
 	/// The loss will can't be appreciated by the Character's stats PointsMultiplicator.
 	/// </remarks>
-	public virtual void LoseEnergy(float time, Transform origin) {
+	public virtual void LoseEnergy(float time, Transform origin = null) {
 		GainEnergy(-time, origin);
 	}
 	
@@ -635,7 +635,7 @@ public abstract partial class LevelControlBase:MonoBehaviour {
 	/// <summary>
 	/// Creates a scunchy dust/sparkle particle emitter.
 	/// </summary>
-	public void Sparkle(ParticleEmitter emitter, Vector3 wpos, int numberOrZero) {
+	public void Sparkle(ParticleEmitter emitter, Vector3 wpos, int numberOrZero = 0) {
 		if (emitter) {
 			emitter.transform.position = wpos;
 			if (numberOrZero == 0 && emitter.particleCount < emitter.maxEmission) {

@@ -65,6 +65,7 @@ public enum Level : int
     Bonus_Seabed = 9,
     Bonus_Medieval = 10,
     Bonus_Winter = 11,
+    Bonus1 = 7,
  }
 
 [Flags]

@@ -6,7 +6,7 @@ using UnityEngine;
 
 public abstract partial class LevelControlBase
 {
-    public bool CheckRandomEvent(EventCode eventCode, float occurenceTime, QuestEntityType questEntityType, IEnumerable<Transform> checkAvailability)
+    public bool CheckRandomEvent(EventCode eventCode, float occurenceTime, QuestEntityType questEntityType, IEnumerable<Transform> checkAvailability = null)
     {
         int instance = Platform.GetInstanceID();
         return CheckRandomEvent(eventCode,
@@ -24,7 +24,7 @@ public abstract partial class LevelControlBase
                               && this.QuestActive
                               && this.QuestCurrentItem == questEntityType;
 
-        if (forceOccurence)
+        if (forceOccurence && checkAvailability != null)
         {
             // check if entities can occur at at all - if not we are forced to do other things ;-)
             foreach (var entity in checkAvailability)
@@ -227,7 +227,7 @@ public abstract partial class LevelControlBase
         this.queuedAnimations.Remove(entityId);
     }
 
-    public AudioSource PlaySound(Transform on, AudioClip[] sounds, bool singleInstance, float volumeFactor, float pitchFactor)
+    public AudioSource PlaySound(Transform on, AudioClip[] sounds, bool singleInstance = true, float volumeFactor = 1f, float pitchFactor = 1f)
     {
         if (!this.enabledSfx || this.paused || this.charDead || sounds == null || sounds.Length == 0
             || !on || !on.gameObject || !on.gameObject.active)
@@ -293,7 +293,7 @@ public abstract partial class LevelControlBase
         }
     }
 
-    public AudioSource PlaySound(Vector3 at, AudioClip[] sounds, float volumeFactor, float pitchFactor)
+    public AudioSource PlaySound(Vector3 at, AudioClip[] sounds, float volumeFactor = 1f, float pitchFactor = 1f)
     {
         if (!this.enabledSfx || this.paused || this.charDead || sounds == null || sounds.Length == 0)
         {
@@ -316,7 +316,7 @@ public abstract partial class LevelControlBase
         return source;
     }
 
-    protected AudioSource PlaySound(AudioClip[] sounds, float volumeFactor, float pitchFactor)
+    protected AudioSource PlaySound(AudioClip[] sounds, float volumeFactor = 1f, float pitchFactor = 1f)
     {
         return this.PlaySound(Camera.position, sounds, volumeFactor, pitchFactor);
     }
@@ -404,7 +404,7 @@ public abstract partial class LevelControlBase
     /// <returns>
     /// Entity force, this is a reference: subsequent ApplyForce calls updates this state.
     /// </returns>
-    public EntityForce ApplyForce(Transform entity, Vector3 force, float constantTime)
+    public EntityForce ApplyForce(Transform entity, Vector3 force, float constantTime = 0f)
     {
         EntityForce f;
         int instance = entity.GetInstanceID();
@@ -889,7 +889,7 @@ public abstract partial class LevelControlBase
         return lx > 1 || lx < -1 || ly > 1 || ly < -1 || Mathf.Sqrt(lx * lx + ly * ly) > 1;
     }
 
-    public Vector3 GetRandomPlatformPosition(float unitRadiusFrom, float unitRadiusTo, float height)
+    public Vector3 GetRandomPlatformPosition(float unitRadiusFrom, float unitRadiusTo, float height = 0f)
     {
         Vector2 p = GetRandomCirclePosition(unitRadiusFrom, unitRadiusTo);
         return new Vector3(p.x * this.PlatformSurfaceRadius, height, p.y * this.PlatformSurfaceRadius);
@@ -904,7 +904,7 @@ public abstract partial class LevelControlBase
     /// <returns>
     /// The random platform spawn position.
     /// </returns>
-    public virtual Vector3 GetRandomPlatformSpawnPosition(float unitRadiusFrom, float unitRadiusTo)
+    public virtual Vector3 GetRandomPlatformSpawnPosition(float unitRadiusFrom = 0f, float unitRadiusTo = 1f)
     {
         // randomise position, but try not to cover same space sections
         int attempts = 0;
@@ -923,7 +923,7 @@ public abstract partial class LevelControlBase
     }
 
     public IEnumerable<Transform> GetPlatformObjectsAt(Vector3 surfacePos, float radius,
-                                                       IEnumerable<Transform> collection, bool checkActive)
+                                                       IEnumerable<Transform> collection, bool checkActive = false)
     {
         surfacePos.y = 0;
         float rSqr = radius * radius;
@@ -950,7 +950,7 @@ public abstract partial class LevelControlBase
     }
 
     public Transform GetPlatformObjectAt(Vector3 surfacePos, float radius, IEnumerable<Transform> collection,
-                                         bool checkActive, Transform ignore)
+                                         bool checkActive = false, Transform ignore = null)
     {
         var etor = GetPlatformObjectsAt(surfacePos, radius, collection, checkActive).GetEnumerator();
         if (ignore)
@@ -1007,7 +1007,7 @@ public abstract partial class LevelControlBase
     }
 
     public Transform GetWorldObjectAt(Vector3 wpos, float radius, bool ignoreHeight, IEnumerable<Transform> collection,
-                                      bool checkActive, Transform ignore)
+                                      bool checkActive = false, Transform ignore = null)
     {
         var etor = GetWorldObjectsAt(wpos, radius, ignoreHeight, collection, checkActive).GetEnumerator();
         if (ignore)

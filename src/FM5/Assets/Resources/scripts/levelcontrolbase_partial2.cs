@@ -236,7 +236,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 				{
 					// ...reset position after fall?
 					if ((disposingEntities.ContainsKey(thief.GetInstanceID()) &&
-						disposingEntities[thief.GetInstanceID()] - LevelTime) > 1.0f)
+						disposingEntities[thief.GetInstanceID()] - LevelTime > 1.0f))
 					{
 						var pos = thief.localPosition;
 						pos.y = Mathf.Max(pos.y, GetPlatformSurface(pos));
@@ -386,7 +386,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 				{
 					// ...reset position after fall?
 					if ((disposingEntities.ContainsKey(hawk.GetInstanceID()) &&
-						disposingEntities[hawk.GetInstanceID()] - LevelTime) > 1.0f)
+						disposingEntities[hawk.GetInstanceID()] - LevelTime > 1.0f))
 					{
 						var pos = hawk.localPosition;
 						pos.y = Mathf.Max(pos.y, GetPlatformSurface(pos));
@@ -429,7 +429,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 	//---------------------------------------------------------------------
 	// Movement methods for AI objects
 	protected bool StandardBehaviour_MoveTowards(Transform entity, Vector3 targetPos, ref Vector3 currentVelocity,
-		float totalTravelTime, bool ignoreHeight, bool adjustRotation, bool isWorldSpace)
+		float totalTravelTime, bool ignoreHeight = true, bool adjustRotation = true, bool isWorldSpace = false)
 	{
 		return StandardBehaviour_MoveTowards(entity, targetPos, ref currentVelocity, totalTravelTime, ignoreHeight, adjustRotation, isWorldSpace, Vector3.zero);
 	}
@@ -506,7 +506,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 
 		return false;
 	}
-	protected bool StandardBehaviour_RotateTowards(Transform entity, Vector3 dir, bool ignoreHeight, bool isWorldSpace)
+	protected bool StandardBehaviour_RotateTowards(Transform entity, Vector3 dir, bool ignoreHeight = true, bool isWorldSpace = false)
 	{
 		if (ignoreHeight)
 			dir.y = 0;

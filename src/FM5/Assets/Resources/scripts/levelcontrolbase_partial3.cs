@@ -154,7 +154,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
     //-------------------------------------------------------------------------
     #region Entity Events
     //---------------------------------------------------------------------
-    public TimedEventState CheckEntityEvent(Transform entity, EventCode eventCode, TimedEventFlags flags, float totalTime)
+    public TimedEventState CheckEntityEvent(Transform entity, EventCode eventCode, TimedEventFlags flags, float totalTime = 0f)
     {
         return CheckEntityEvent(entity, eventCode, flags, totalTime, 0, totalTime);
     }
