@@ -163,7 +163,7 @@ public sealed class SeabedBonusLevelControl : BonusLevelControlBase
         this.CameraExtraDistance = 5;
         this.CameraLookAtOffset = Vector3.zero;
         this.CameraRotationOffsetRad = PI;
-        this.CameraSteadyShake = this.BulletTreeShake;
+        this.CameraSteadyShake = BulletTreeShake;
 
         this.EntityFallPerSec = 5;
 
@@ -504,7 +504,7 @@ public sealed class SeabedBonusLevelControl : BonusLevelControlBase
                 
         //keep character near spawn point
         Vector3 targetPos = this.CharacterSpawnPoint;        
-        this.StandardBehaviour_MoveTowards(this.Character, targetPos, this.BonusDragSpeedPerSec, false, false, false);
+        this.StandardBehaviour_MoveTowards(this.Character, targetPos, BonusDragSpeedPerSec, false, false, false);
 
         this.Animate(this.Character, LanternFishAniSwim, this.turbulenceVelocity);
                       
@@ -687,13 +687,13 @@ public sealed class SeabedBonusLevelControl : BonusLevelControlBase
 
             if (on)
             {
-                this.spongeMats[i].SetFloat("_IllumScale", Mathf.MoveTowards(brightness, 3, this.LevelDeltaTime * 30));
-                this.sponges[i].localScale = Vector3.MoveTowards(this.sponges[i].localScale, new Vector3(1.05f, 1.3f, 1.05f), this.LevelDeltaTime * 3);
+                this.spongeMats[i].SetFloat("_IllumScale", Mathf.MoveTowards(brightness, 3, LevelDeltaTime * 30));
+                this.sponges[i].localScale = Vector3.MoveTowards(this.sponges[i].localScale, new Vector3(1.05f, 1.3f, 1.05f), LevelDeltaTime * 3);
             }
             else
             {
-                this.spongeMats[i].SetFloat("_IllumScale", Mathf.MoveTowards(brightness, 0, this.LevelDeltaTime * 5));
-                this.sponges[i].localScale = Vector3.MoveTowards(this.sponges[i].localScale, Vector3.one, this.LevelDeltaTime * 2);
+                this.spongeMats[i].SetFloat("_IllumScale", Mathf.MoveTowards(brightness, 0, LevelDeltaTime * 5));
+                this.sponges[i].localScale = Vector3.MoveTowards(this.sponges[i].localScale, Vector3.one, LevelDeltaTime * 2);
             }
                                     
             #endregion

@@ -32,11 +32,11 @@ public static class BackgroundMusic
     private static float tOvl1, tOvl2;
 
     public static void Update(
-        AudioClip[] backgroundLoop, float masterVolume, bool isSfx,
-        AudioClip[] overlay1, bool isOvl1Sfx,
-        float minDelay1, float maxDelay1,
-        AudioClip[] overlay2, bool isOvl2Sfx,
-        float minDelay2, float maxDelay2)
+        AudioClip[] backgroundLoop = null, float masterVolume = 0, bool isSfx = false,
+        AudioClip[] overlay1 = null, bool isOvl1Sfx = false,
+        float minDelay1 = 0, float maxDelay1 = 0,
+        AudioClip[] overlay2 = null, bool isOvl2Sfx = false,
+        float minDelay2 = 0, float maxDelay2 = 0)
     {
         if (layers == null)
             layers = new List<MusicLayer>(16);

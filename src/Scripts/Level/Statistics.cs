@@ -571,7 +571,7 @@ public class Statistics
         }
     }
 
-    internal bool AnnounceCustom(string key, float value, MergeFunction mergeFunc, string unit, string caption)
+    internal bool AnnounceCustom(string key, float value, MergeFunction mergeFunc, string unit = null, string caption = null)
     {
         return this.AnnounceCustom(key, value, mergeFunc, unit, caption, null);
     }
@@ -747,7 +747,7 @@ public class Statistics
     }
     #endregion
 
-    public KeyValuePair<string, string>[] GetTable(bool withBestTime, bool extendedInfo, bool withCustom, bool isInGame)
+    public KeyValuePair<string, string>[] GetTable(bool withBestTime, bool extendedInfo, bool withCustom, bool isInGame = false)
     {
         List<KeyValuePair<string, string>> table = new List<KeyValuePair<string, string>>(16);
 

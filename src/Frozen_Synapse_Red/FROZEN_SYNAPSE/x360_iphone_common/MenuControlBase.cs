@@ -320,7 +320,7 @@ public abstract class MenuControlBase : MonoBehaviour {
 
 	protected virtual bool IsButtonEnabled(GUITexture btn, string lvl) { return true; }
 
-    protected internal void SceneSwitch(Level lvl, float currentDeltaTime, bool useLoader) {
+    protected internal void SceneSwitch(Level lvl, float currentDeltaTime, bool useLoader = false) {
 		if (currentDeltaTime > 0.3f) {
 			if (useLoader)
 				LoaderControl.LoadLevel((int)lvl);
@@ -332,7 +332,7 @@ public abstract class MenuControlBase : MonoBehaviour {
 		}
 	}
 
-    protected internal bool SceneSwitch(string lvl, float currentDeltaTime, bool useLoader) {
+    protected internal bool SceneSwitch(string lvl, float currentDeltaTime, bool useLoader = false) {
 		if (string.IsNullOrEmpty(lvl))
 			lvl = Application.loadedLevelName;
 		if (lvl.StartsWith("#")) // SPECIAL ACTION

@@ -146,8 +146,8 @@ public sealed class MidnightReaperBonusLevelControl : BonusLevelControlBase
             stats.AnnounceCustom("soulsCaughtEscapedRatio",
                 soulsEscaped == 0 ? soulsCaught > 0 ? 1 : 0 : (float)soulsCaught/soulsEscaped, Statistics.MergeFunction.Reset,
                 string.Empty,
-                value: soulsCaught + Localized.Get(ResItem.RatioChar) + soulsEscaped,
-                text: Localized.Get(ResItem.StatsSoulsCaughtEscaped));
+                displayValue: soulsCaught + Localized.Get(ResItem.RatioChar) + soulsEscaped,
+                caption: Localized.Get(ResItem.StatsSoulsCaughtEscaped));
         }
         stats.AnnounceCustom("soulsStrikeTimes", strikeTimes, Statistics.MergeFunction.Max, "x", Localized.Get(ResItem.StatsStrikeTimes));
     }

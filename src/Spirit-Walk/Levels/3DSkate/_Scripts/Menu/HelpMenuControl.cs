@@ -645,7 +645,7 @@ public class HelpMenuControl : MenuControlBase
             this.menu = menu;
             this.url = String.IsNullOrEmpty(url) ? "about:blank" : url;
             this.caption = String.IsNullOrEmpty(caption) ? this.url : caption;
-            style = new GUIStyle(NormalText);
+            style = new GUIStyle(DrawText.NormalText);
             style.normal.textColor = new Color(0.2f, 0.2f, 0.3f, 1f);
             this.areaWidth = areaWidth;
             this.imgLink = imgLink;
@@ -741,7 +741,7 @@ public class HelpMenuControl : MenuControlBase
         public DrawSitemap(HelpMenuControl menu, int areaWidth, Texture2D imgLink)
         {
             this.menu = menu;
-            style = new GUIStyle(LargeText);
+            style = new GUIStyle(DrawText.LargeText);
             style.normal.textColor = new Color(0.2f, 0.2f, 0.3f, 1f);
             this.areaWidth = areaWidth;
             this.imgLink = imgLink;
@@ -789,7 +789,7 @@ public class HelpMenuControl : MenuControlBase
                             style.lineHeight), String.Empty, GUIStyle.none))
                         menu.SelectedTopicIndex = i;
                 }
-                cy += NormalText.lineHeight + (20f * uiDownScaleY);
+                cy += DrawText.NormalText.lineHeight + (20f * uiDownScaleY);
             }
         }
     }
