@@ -122,7 +122,7 @@ public static class Program
 			s.AppendLine("button " + b.name + (action != null ? " -> " + action : "") + (enabled ? "" : " (disabled)"));
 		}
 		foreach (var drawn in Engine.GuiDrawn)
-			s.AppendLine("gui " + drawn);
+			s.AppendLine("gui " + drawn.Replace("\n", "\\n"));
 		return s.ToString();
 	}
 }

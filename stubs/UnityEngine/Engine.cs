@@ -84,6 +84,7 @@ namespace UnityEngine
 			Application.loadedLevelName = "";
 			Time.Reset();
 			Input.Clear();
+			PlayerPrefs.keys = null; // read from the file again, as a new start of the game does
 		}
 
 		// Input, in Unity's screen coordinates (origin bottom left); the frames that follow see it.
@@ -106,10 +107,11 @@ namespace UnityEngine
 				foreach (var go in objects.ToArray())
 					if (!go.destroyed && !go.transform.root.gameObject.keepOnLoad) DestroyNow(go);
 				destroyQueue.RemoveAll(d => !d.Key);
-				Application.loadedLevel = level;
-				Application.loadedLevelName = SceneNames[level];
 				Time.levelLoadedAt = Time.time;
 			}
+			// Unity 3.x: the level last loaded, additively or not.
+			Application.loadedLevel = level;
+			Application.loadedLevelName = SceneNames[level];
 			int first = objects.Count;
 			building++;
 			try { buildScene(level); }

@@ -37,11 +37,18 @@ namespace UnityEngine
 
 		public void SetActive(bool value) { active = value; }
 
+		// The whole tree changes first, then its scripts hear of it (an OnEnable may hide a child again).
 		public void SetActiveRecursively(bool state)
 		{
-			active = state;
-			foreach (var child in transform.children.ToArray())
-				child.gameObject.SetActiveRecursively(state);
+			var changed = new List<GameObject>();
+			foreach (var t in GetComponentsInChildren<Transform>(true))
+				if (t.gameObject.activeSelf != state)
+				{
+					t.gameObject.activeSelf = state;
+					changed.Add(t.gameObject);
+				}
+			foreach (var go in changed)
+				if (state) Engine.Activate(go, false); else Engine.Deactivate(go);
 		}
 
 		internal void Attach(Component c)

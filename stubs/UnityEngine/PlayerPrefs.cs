@@ -9,7 +9,7 @@ namespace UnityEngine
 {
 	public sealed class PlayerPrefs
 	{
-		static Dictionary<string, object> keys;
+		internal static Dictionary<string, object> keys;
 		static string path;
 
 		/// <summary>The keys of the file; read on first use and again whenever GAME_PREFS names another file.</summary>
