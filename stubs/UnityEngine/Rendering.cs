@@ -17,7 +17,8 @@ namespace UnityEngine
 	{
 		readonly int w, h;
 
-		internal Texture2D() { }
+		// A blank placeholder for missing art has a size, so that what is laid out by it can be seen and pressed.
+		internal Texture2D() : this(64, 64) { }
 
 		public Texture2D(int width, int height)
 		{

@@ -6,11 +6,20 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 // Each test plays from the start of the game, as the host does, on a profile of its own.
-public abstract class Play
+public abstract class Play : IDisposable
 {
+	readonly string prefs = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N") + ".txt");
+
 	protected Play()
 	{
-		Environment.SetEnvironmentVariable("GAME_PREFS", Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N") + ".txt"));
+		Environment.SetEnvironmentVariable("GAME_PREFS", prefs);
+	}
+
+	// The scene ends (and merges what it played) into this test's profile, which then goes.
+	public void Dispose()
+	{
+		Engine.Reset();
+		File.Delete(prefs);
 	}
 
 	protected static string Start(string scene)

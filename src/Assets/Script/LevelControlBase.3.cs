@@ -501,10 +501,10 @@ public abstract partial class LevelControlBase : MonoBehaviour
 		/// <summary>How many saved profiles were checked; on a failure, the failing one is the last counted.</summary>
 		public static int Number { get; private set; }
 
-		/// <summary>Checks the saved profiles again (at most once a second unless forced).</summary>
+		/// <summary>Checks the saved profiles again (at most once a second unless forced; a clock started over is a new start).</summary>
 		public static void UpdateState(bool force)
 		{
-			if (!force && Time.realtimeSinceStartup < nextUpdate)
+			if (!force && Time.realtimeSinceStartup < nextUpdate && Time.realtimeSinceStartup > nextUpdate - 1f)
 				return;
 			nextUpdate = Time.realtimeSinceStartup + 1f;
 			Result = LevelCacheResult.Verified;
