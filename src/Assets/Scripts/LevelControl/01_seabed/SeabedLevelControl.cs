@@ -369,7 +369,7 @@ public sealed class SeabedLevelControl : LevelControlBase
 					// play tutorial
 					if (GuiMessageEventTutorial && !player.GetFlag(GameFlags.Seabed_EventTutorialDisplayed))
 					{
-						player.SetFlag(GameFlags.Seabed_EventTutorialDisplayed, false);
+						player.SetFlag(GameFlags.Seabed_EventTutorialDisplayed, true);
 						Pause(GuiMessageEventTutorial);
 					}
 				}
