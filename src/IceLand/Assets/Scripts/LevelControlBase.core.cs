@@ -923,7 +923,7 @@ public abstract partial class LevelControlBase
     }
 
     public IEnumerable<Transform> GetPlatformObjectsAt(Vector3 surfacePos, float radius,
-                                                       IEnumerable<Transform> collection, bool checkActive = false)
+                                                       IEnumerable<Transform> collection, bool checkActive = true)
     {
         surfacePos.y = 0;
         float rSqr = radius * radius;

@@ -135,8 +135,8 @@ public sealed class MidnightReaperBonusLevelControl : BonusLevelControlBase
     private void UpdateCustomStats()
     {
         var highscore = player.GetHighscore(Level);
-        var maxSoulsCaught = highscore.GetCustomRecordValue("maxSoulsCaught");
-        var maxSoulsEscaped = highscore.GetCustomRecordValue("maxSoulsEscaped");
+        var maxSoulsCaught = highscore.GetCustomRecordValue("soulsCaughtMaxRatio");
+        var maxSoulsEscaped = highscore.GetCustomRecordValue("soulsEscapedMaxRatio");
 
         if (float.IsNaN(maxSoulsCaught) || float.IsNaN(maxSoulsEscaped) ||
             maxSoulsCaught + maxSoulsEscaped < soulsCaught + soulsEscaped)
