@@ -3,7 +3,10 @@ namespace UnityEngine
 {
 	public static class Random
 	{
-		static readonly System.Random rng = new System.Random();
+		static System.Random rng = new System.Random();
+
+		// the same numbers again from the same seed
+		public static int seed { set { rng = new System.Random(value); } }
 
 		// 0 and 1 both included, as in Unity
 		public static float value { get { return (float)(rng.Next() / (double)(int.MaxValue - 1)); } }

@@ -8,11 +8,11 @@ using Reason = LevelControlBase.DieReason;
 // The rules under the levels, on the running Sunny level, called as the levels call them.
 public class BaseTests : Play
 {
-	// Sunny with no goats, falcons or stones (they could push the bee off while a rule is under test).
+	// Sunny with no goats, falcons or stones (they could push the bee off while a rule is under test), nor sheep but the test's.
 	static SunnyLevelControl Begin()
 	{
 		Start("Sunny");
-		foreach (var max in new[] { "MaxGoats", "MaxFalcons", "MaxStones" })
+		foreach (var max in new[] { "MaxGoats", "MaxFalcons", "MaxStones", "MaxWhiteSheep", "MaxBlackSheep" })
 			Playing.Set(Playing.Level, max, 0);
 		Run("frames 30", "press StartPlaying", "seconds 2");
 		return Playing.Level;

@@ -133,13 +133,15 @@ public class MedievalTests : Play
 			var lerps = Get<float[]>("stoneLerps");
 			var shakes = Get<float[]>("archerTowerShakes");
 			Transform[] archers = { lvl.ArcherA, lvl.ArcherB, lvl.ArcherC };
-			// a tower hit within the last second shakes for three more; its archer falls and is gone after two
-			int hit = Array.FindIndex(shakes, s => s > Get<float>("LevelTime") + 3f);
+			// a tower hit within the last second (while the bee plays) shakes for three more; its archer falls and is gone
+			// two seconds after the hit (of the level's time, which slows down once the run's time has run out)
+			int hit = Get<bool>("charDead") ? -1 : Array.FindIndex(shakes, s => s > Get<float>("LevelTime") + 3f);
 			if (hit >= 0)
 			{
-				Run("tilt 0 0 0", "seconds 2");
-				Assert.False(archers[hit].gameObject.active, "the archer on the shaken tower fell");
 				Assert.True(lvl.CurrentStats.TotalShotsHit > 0, "shots hit " + lvl.CurrentStats.TotalShotsHit);
+				for (float end = Get<float>("LevelTime") + 2.5f, i = 0; i < 600 && Get<float>("LevelTime") < end; i++)
+					Program.Run("tilt 0 0 0");
+				Assert.False(archers[hit].gameObject.active, "the archer on the shaken tower fell");
 				return;
 			}
 			int s = -1;

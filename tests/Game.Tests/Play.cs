@@ -13,6 +13,7 @@ public abstract class Play : IDisposable
 	protected Play()
 	{
 		Environment.SetEnvironmentVariable("GAME_PREFS", prefs);
+		UnityEngine.Random.seed = 1; // the same run on every machine
 	}
 
 	// The scene ends (and merges what it played) into this test's profile, which then goes.

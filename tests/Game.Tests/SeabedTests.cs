@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
@@ -12,18 +10,7 @@ public class SeabedTests : Play
 {
 	static SeabedLevelControl Level { get { return (SeabedLevelControl)Object.FindObjectOfType(typeof(SeabedLevelControl)); } }
 
-	static object Get(object o, string name)
-	{
-		const BindingFlags all = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly;
-		for (Type t = o.GetType(); t != null; t = t.BaseType)
-		{
-			if (t.GetField(name, all) != null) return t.GetField(name, all).GetValue(o);
-			if (t.GetProperty(name, all) != null) return t.GetProperty(name, all).GetValue(o);
-		}
-		throw new MissingMemberException(name);
-	}
-
-	static object Get(string name) { return Get(Level, name); }
+	static object Get(string name) { return Playing.Get(Level, name); }
 
 	static float Air { get { return (float)Get("charEssentials"); } }
 
@@ -42,22 +29,11 @@ public class SeabedTests : Play
 		return d.magnitude;
 	}
 
-	// One frame: the bee runs towards the point (the device tilted that way, as the camera turns), or stands.
+	// One frame: the bee runs towards the entity, or stands.
 	static void Steer(Transform to)
 	{
-		if (!to) { Program.Run("tilt 0 0 0"); return; }
-		var d = to.localPosition - Level.Character.localPosition;
-		d.y = 0f;
-		var a = -(Quaternion.Inverse((Quaternion)Get("cameraCurrentRotation")) * d.normalized);
-		Program.Run(string.Format(CultureInfo.InvariantCulture, "tilt {0} {1} 0", a.z / 25f - 0.13334f, -a.x / 25f));
-	}
-
-	// Presses a message box's button near its lower left corner: its middle lies under the HUD's pause button.
-	static void Tap(string button)
-	{
-		foreach (GUITexture b in Object.FindObjectsOfType(typeof(GUITexture)))
-			if (b.name == button)
-				Program.Run(string.Format(CultureInfo.InvariantCulture, "click {0} {1}", b.GetScreenRect().x + 5f, b.GetScreenRect().y + 5f));
+		if (to) Playing.Steer(Level, to.localPosition);
+		else Program.Run("tilt 0 0 0");
 	}
 
 	static bool eventBox;
@@ -82,23 +58,25 @@ public class SeabedTests : Play
 			Color lantern = Level.LanternMat.GetColor("_TintColor");
 			steady = Difference(lantern, lanternBefore) == 0f;
 			lanternBefore = lantern;
-			if (Shown("GuiMessageGameOver")) { Run("seconds 1"); Tap("PlayAgain"); Run("frames 30"); continue; }
-			if (Shown("GuiMessageContinue")) { Tap("Continue"); continue; }
-			if (Shown("GuiMessageEventTutorial")) { eventBox = true; Tap("StartEvent"); continue; }
+			if (Shown("GuiMessageGameOver")) { Run("seconds 1", "press PlayAgain", "frames 30"); continue; }
+			if (Shown("GuiMessageContinue")) { Program.Run("press Continue"); continue; }
+			if (Shown("GuiMessageEventTutorial")) { eventBox = true; Program.Run("press StartEvent"); continue; }
 			var target = (bool)Get("charDead") || aim == null ? null : aim();
-			if (!target || Array.IndexOf(Level.SeaHorses, target) >= 0 || Distance(target) > 1f
+			// a sponge answers the key at once, a creature is hit about half a second later: the key goes while running in
+			float reach = Array.IndexOf(Sponges, target) >= 0 ? 1f : 1.8f;
+			if (!target || Array.IndexOf(Level.SeaHorses, target) >= 0 || Distance(target) > reach
 				|| Mathf.Abs(target.localPosition.y - Level.Character.localPosition.y) > 0.8f)
 			{
 				Steer(target);
 				continue;
 			}
-			int points = Level.CurrentStats.Points, hits = (int)Get(Level.CurrentStats, "totalHits");
+			int points = Level.CurrentStats.Points, hits = (int)Playing.Get(Level.CurrentStats, "totalHits");
 			bool sponge = Array.IndexOf(Sponges, target) >= 0 && (bool)Get("InLanternMode"), same = target == SpongeOfTheLantern();
 			string before = Run(), seen = Run("key Space");
 			if (sponge && Count(seen, "Right colour!") > Count(before, "Right colour!")) answers.Add(new KeyValuePair<bool, string>(same, "Right"));
 			else if (sponge && Count(seen, "Wrong colour!") > Count(before, "Wrong colour!")) answers.Add(new KeyValuePair<bool, string>(same, "Wrong"));
 			for (int k = 0; k < 40; k++) Steer(target);
-			if (scored == null && Level.CurrentStats.Points > points && (int)Get(Level.CurrentStats, "totalHits") > hits) scored = Run();
+			if (scored == null && Level.CurrentStats.Points > points && (int)Playing.Get(Level.CurrentStats, "totalHits") > hits) scored = Run();
 		}
 		return false;
 	}
