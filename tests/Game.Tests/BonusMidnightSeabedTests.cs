@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Globalization;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -28,7 +27,7 @@ public class BonusMidnightSeabedTests : Play
 		return screen;
 	}
 
-	// One frame of running towards a point of the platform (tilting as Playing.Steer does); true once within reach.
+	// One frame of running towards a point of the platform; true once within reach.
 	static bool StepTo(Vector3 to, float within)
 	{
 		var d = to - Level.Character.localPosition;
@@ -38,8 +37,7 @@ public class BonusMidnightSeabedTests : Play
 			Program.Run("tilt 0 0 0");
 			return true;
 		}
-		var a = -(Quaternion.Inverse((Quaternion)Playing.Get(Level, "cameraCurrentRotation")) * d.normalized);
-		Program.Run(string.Format(CultureInfo.InvariantCulture, "tilt {0} {1} 0", a.z / 25f - 0.13334f, -a.x / 25f));
+		Playing.Steer(Level, to);
 		return false;
 	}
 

@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 using UnityEngine;
@@ -15,14 +14,7 @@ public class BonusTests : Play
 
 	static float Flat(Vector3 a, Vector3 b) { a.y = b.y = 0f; return (a - b).magnitude; }
 
-	// One frame of tilting the device towards a point of the platform (the controls turn with the camera).
-	static void Steer(Vector3 to)
-	{
-		var d = to - Level.Character.localPosition;
-		d.y = 0f;
-		var a = -(Quaternion.Inverse((Quaternion)Get("cameraCurrentRotation")) * d.normalized);
-		Program.Run(string.Format(CultureInfo.InvariantCulture, "tilt {0} {1} 0", a.z / 25f - 0.13334f, -a.x / 25f));
-	}
+	static void Steer(Vector3 to) { Playing.Steer(Level, to); }
 
 	// The nearest clock or heart that can be collected and is wanted, null if none.
 	static Transform NearestBonus(Predicate<Transform> wanted)

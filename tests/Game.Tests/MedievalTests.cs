@@ -1,6 +1,4 @@
 using System;
-using System.Globalization;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -10,14 +8,7 @@ public class MedievalTests : Play
 {
 	static MedievalLevelControl Castle { get { return (MedievalLevelControl)Object.FindObjectOfType(typeof(MedievalLevelControl)); } }
 
-	static T Get<T>(string name)
-	{
-		for (Type t = typeof(MedievalLevelControl); ; t = t.BaseType)
-		{
-			var f = t.GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
-			if (f != null) return (T)f.GetValue(Castle);
-		}
-	}
+	static T Get<T>(string name) { return (T)Playing.Get(Castle, name); }
 
 	static float Distance(Vector3 a, Vector3 b)
 	{
@@ -25,14 +16,7 @@ public class MedievalTests : Play
 		return (a - b).magnitude;
 	}
 
-	// One frame of tilting the device so that the bee runs towards a point of the platform (the controls turn with the camera).
-	static void Steer(Vector3 to)
-	{
-		var d = to - Castle.Character.localPosition;
-		d.y = 0f;
-		var a = -(Quaternion.Inverse(Get<Quaternion>("cameraCurrentRotation")) * d.normalized);
-		Program.Run(string.Format(CultureInfo.InvariantCulture, "tilt {0} {1} 0", a.z / 25f - 0.13334f, -a.x / 25f));
-	}
+	static void Steer(Vector3 to) { Playing.Steer(Castle, to); }
 
 	// Runs at the knight and slashes again and again (the combo goes on while the key is pressed again in time).
 	static void Attack(Transform knight, int frame)

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
@@ -13,15 +11,7 @@ public class MidnightTests : Play
 {
 	static MidnightLevelControl Level { get { return (MidnightLevelControl)Object.FindObjectOfType(typeof(MidnightLevelControl)); } }
 
-	static T Get<T>(string name)
-	{
-		for (Type t = typeof(MidnightLevelControl); t != null; t = t.BaseType)
-		{
-			var f = t.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-			if (f != null) return (T)f.GetValue(Level);
-		}
-		throw new MissingMemberException(name);
-	}
+	static T Get<T>(string name) { return (T)Playing.Get(Level, name); }
 
 	static float Distance(Transform e)
 	{
@@ -30,14 +20,7 @@ public class MidnightTests : Play
 		return d.magnitude;
 	}
 
-	// One frame of tilting the device so that the bee runs towards a point of the platform (the controls turn with the camera).
-	static void Steer(Vector3 to)
-	{
-		var d = to - Level.Character.localPosition;
-		d.y = 0f;
-		var a = -(Quaternion.Inverse(Get<Quaternion>("cameraCurrentRotation")) * d.normalized);
-		Program.Run(string.Format(CultureInfo.InvariantCulture, "tilt {0} {1} 0", a.z / 25f - 0.13334f, -a.x / 25f));
-	}
+	static void Steer(Vector3 to) { Playing.Steer(Level, to); }
 
 	// After a fall the continue box, after a game over the game-over box: played on. Whether the bee was dead.
 	static bool PlayOn()
