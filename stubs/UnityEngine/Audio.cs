@@ -4,16 +4,10 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
+	// There is no art: a clip is blank, with no samples.
 	public sealed class AudioClip : Object
 	{
-		int samples, frequency = 44100;
-
-		public float length { get { return (float)samples / frequency; } }
-
-		public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool _3D, bool stream)
-		{
-			return new AudioClip { name = name, samples = lengthSamples, frequency = frequency };
-		}
+		public float length { get { return 0f; } }
 	}
 
 	public sealed class AudioListener : Behaviour { }

@@ -29,8 +29,7 @@ namespace UnityEngine
 						{
 							var part = line.Split('\t');
 							if (part.Length == 3)
-								keys[Unescape(part[0])] = part[1] == "i" ? int.Parse(part[2], CultureInfo.InvariantCulture)
-									: part[1] == "f" ? float.Parse(part[2], CultureInfo.InvariantCulture) : (object)Unescape(part[2]);
+								keys[Unescape(part[0])] = part[1] == "i" ? int.Parse(part[2], CultureInfo.InvariantCulture) : (object)Unescape(part[2]);
 						}
 				}
 				return keys;
@@ -64,18 +63,11 @@ namespace UnityEngine
 			return Keys.TryGetValue(key, out value) && value is T ? (T)value : defaultValue;
 		}
 
-		static void Set(string key, object value)
-		{
-			Keys[key] = value;
-			Save();
-		}
-
+		// Kept in memory until Save.
 		public static int GetInt(string key, int defaultValue = 0) { return Get(key, defaultValue); }
-		public static float GetFloat(string key, float defaultValue = 0f) { return Get(key, defaultValue); }
 		public static string GetString(string key, string defaultValue = "") { return Get(key, defaultValue); }
-		public static void SetInt(string key, int value) { Set(key, value); }
-		public static void SetFloat(string key, float value) { Set(key, value); }
-		public static void SetString(string key, string value) { Set(key, value); }
+		public static void SetInt(string key, int value) { Keys[key] = value; }
+		public static void SetString(string key, string value) { Keys[key] = value; }
 
 		public static bool HasKey(string key)
 		{
@@ -84,22 +76,15 @@ namespace UnityEngine
 
 		public static void DeleteKey(string key)
 		{
-			if (Keys.Remove(key))
-				Save();
+			Keys.Remove(key);
 		}
 
-		public static void DeleteAll()
-		{
-			Keys.Clear();
-			Save();
-		}
-
-		/// <summary>Writes the keys to the file, one a line: name, type (i, f or s) and value, tab separated.</summary>
+		/// <summary>Writes the keys to the file, one a line: name, type (i or s) and value, tab separated.</summary>
 		public static void Save()
 		{
 			var lines = new List<string>();
 			foreach (var pair in Keys)
-				lines.Add(Escape(pair.Key) + "\t" + (pair.Value is int ? "i" : pair.Value is float ? "f" : "s") + "\t"
+				lines.Add(Escape(pair.Key) + "\t" + (pair.Value is int ? "i" : "s") + "\t"
 					+ Escape(Convert.ToString(pair.Value, CultureInfo.InvariantCulture)));
 			File.WriteAllLines(path, lines);
 		}
