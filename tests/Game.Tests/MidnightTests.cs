@@ -13,12 +13,7 @@ public class MidnightTests : Play
 
 	static T Get<T>(string name) { return (T)Playing.Get(Level, name); }
 
-	static float Distance(Transform e)
-	{
-		var d = e.localPosition - Level.Character.localPosition;
-		d.y = 0f;
-		return d.magnitude;
-	}
+	static float Distance(Transform e) { return Playing.Distance(Level, e); }
 
 	static void Steer(Vector3 to) { Playing.Steer(Level, to); }
 

@@ -22,12 +22,7 @@ public class SeabedTests : Play
 
 	static Transform BubblingSeaHorse() { return Level.SeaHorses[(int)Get("seaHorseCurrentlyBubbling")]; }
 
-	static float Distance(Transform e)
-	{
-		var d = e.localPosition - Level.Character.localPosition;
-		d.y = 0f;
-		return d.magnitude;
-	}
+	static float Distance(Transform e) { return Playing.Distance(Level, e); }
 
 	// One frame: the bee runs towards the entity, or stands.
 	static void Steer(Transform to)

@@ -66,9 +66,8 @@ public class PlayerProfile
 	public static void SaveBackup()
 	{
 		for (int history = BackupHistory - 1; history >= 0; history--)
-			foreach (GameMode mode in Enum.GetValues(typeof(GameMode)))
-				foreach (var key in new string[] { KeyOf(mode), KeyOf(mode) + RecordSuffix })
-					CopyKey(history == 0 ? key : "Backup" + (history - 1) + "." + key, "Backup" + history + "." + key);
+			foreach (var key in SavedKeys())
+				CopyKey(history == 0 ? key : "Backup" + (history - 1) + "." + key, "Backup" + history + "." + key);
 		PlayerPrefs.Save();
 	}
 
@@ -85,12 +84,21 @@ public class PlayerProfile
 	{
 		if (!HasBackup(history))
 			return false;
-		foreach (GameMode mode in Enum.GetValues(typeof(GameMode)))
-			foreach (var key in new string[] { KeyOf(mode), KeyOf(mode) + RecordSuffix })
-				CopyKey("Backup" + history + "." + key, key);
+		foreach (var key in SavedKeys())
+			CopyKey("Backup" + history + "." + key, key);
 		PlayerPrefs.Save();
 		LevelControlBase.TimedCacheState.UpdateState(true);
 		return true;
+	}
+
+	/// <summary>The keys of the saved profiles of all modes and of their records.</summary>
+	static IEnumerable<string> SavedKeys()
+	{
+		foreach (GameMode mode in Enum.GetValues(typeof(GameMode)))
+		{
+			yield return KeyOf(mode);
+			yield return KeyOf(mode) + RecordSuffix;
+		}
 	}
 
 	static void CopyKey(string from, string to)
@@ -467,7 +475,7 @@ public class PlayerProfile
 	/// <summary>Stores the level's configuration text, applied when the level starts next; an empty text goes back to the level's own values.</summary>
 	public void ResetConfiguration(Level level, string configuration)
 	{
-		if (string.IsNullOrEmpty(configuration) || configuration.Trim().Length == 0)
+		if (string.IsNullOrWhiteSpace(configuration))
 			this.configurations.Remove(level);
 		else
 			this.configurations[level] = configuration;
