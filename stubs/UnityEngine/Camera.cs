@@ -21,17 +21,18 @@ namespace UnityEngine
 			}
 		}
 
+		// The tangent of half the field of view.
+		float tan { get { return Mathf.Sin(fieldOfView * Mathf.Deg2Rad / 2f) / Mathf.Cos(fieldOfView * Mathf.Deg2Rad / 2f); } }
+
 		// Screen pixels from the bottom left; z is the distance in front of the camera.
 		public Vector3 WorldToScreenPoint(Vector3 position)
 		{
 			Vector3 p = Quaternion.Inverse(transform.rotation) * (position - transform.position);
-			float tan = Mathf.Sin(fieldOfView * Mathf.Deg2Rad / 2f) / Mathf.Cos(fieldOfView * Mathf.Deg2Rad / 2f);
 			return new Vector3((p.x / (p.z * tan * aspect) + 1f) / 2f * pixelWidth, (p.y / (p.z * tan) + 1f) / 2f * pixelHeight, p.z);
 		}
 
 		public Vector3 ScreenToWorldPoint(Vector3 position)
 		{
-			float tan = Mathf.Sin(fieldOfView * Mathf.Deg2Rad / 2f) / Mathf.Cos(fieldOfView * Mathf.Deg2Rad / 2f);
 			Vector3 p = new Vector3((position.x / pixelWidth * 2f - 1f) * tan * aspect * position.z, (position.y / pixelHeight * 2f - 1f) * tan * position.z, position.z);
 			return transform.position + transform.rotation * p;
 		}
