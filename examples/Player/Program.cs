@@ -44,6 +44,7 @@ public static class Program
 			case "touch": Engine.TouchBegin(Number(a[1]), Number(a[2])); Frames(1); break;
 			case "drag": Engine.TouchMove(Number(a[1]), Number(a[2])); Frames(1); break;
 			case "lift": Engine.TouchEnd(); Frames(1); break;
+			case "type": Engine.TypeText(line.Trim().Substring(4).TrimStart().Replace("\\n", "\n").Replace("\\b", "\b")); Frames(1); break;
 			case "load":
 				int index = Scenes.Select(a[1]);
 				if (index >= 0) Application.LoadLevel(index); else Console.Error.WriteLine("No scene " + a[1]);
@@ -69,7 +70,7 @@ public static class Program
 		Engine.MouseDown(x, y);
 		Frames(1);
 		Engine.MouseUp(x, y);
-		Frames(1);
+		Frames(2); // a menu acts on a click in the pass after it, and takes no input in that pass
 	}
 
 	// The middle of the active button whose name or action is NAME.
@@ -119,7 +120,7 @@ public static class Program
 		{
 			string action = null;
 			bool enabled = Button(b, ref action);
-			s.AppendLine("button " + b.name + (action != null ? " -> " + action : "") + (enabled ? "" : " (disabled)"));
+			s.AppendLine("button " + b.name + (action != null ? " -> " + action : "") + (enabled ? "" : " (disabled)") + (b.color.a > 0f ? "" : " (invisible)"));
 		}
 		foreach (var drawn in Engine.GuiDrawn)
 			s.AppendLine("gui " + drawn.Replace("\n", "\\n"));

@@ -97,6 +97,7 @@ namespace UnityEngine
 		public static void TouchMove(float x, float y) { Input.SetTouch(TouchPhase.Moved, x, y); }
 		public static void TouchEnd() { Input.SetTouch(TouchPhase.Ended, float.NaN, 0); }
 		public static void Tilt(float x, float y, float z) { Input.acceleration = new Vector3(x, y, z); }
+		public static void TypeText(string text) { GUI.typed += text; }
 
 		static void LoadPending()
 		{

@@ -61,9 +61,10 @@ namespace UnityEngine
 	}
 
 	// A button takes the click released in its rect during the pass (GUI coordinates: origin top left;
-	// groups and scroll views offset and clip).
+	// groups and scroll views offset and clip); the first text area drawn takes the text typed since the last pass.
 	public class GUI
 	{
+		internal static string typed = "";
 		static List<string> drawn = new List<string>();
 		static List<Rect> clips = new List<Rect>();
 		static Vector2 offset;
@@ -83,7 +84,11 @@ namespace UnityEngine
 			click = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
 		}
 
-		internal static List<string> EndPass() { return drawn; }
+		internal static List<string> EndPass()
+		{
+			typed = "";
+			return drawn;
+		}
 
 		static Rect Place(Rect r) { return new Rect(r.x + offset.x, r.y + offset.y, r.width, r.height); }
 
@@ -122,8 +127,12 @@ namespace UnityEngine
 
 		public static void Label(Rect position, GUIContent content, GUIStyle style) { Label(position, content.text, style); }
 
+		// A backspace ('\b') removes the last character.
 		public static string TextArea(Rect position, string text)
 		{
+			foreach (char c in typed)
+				text = c != '\b' ? text + c : text.Substring(0, Math.Max(0, text.Length - 1));
+			typed = "";
 			Record("TextArea", position, "\"" + text + "\"");
 			return text;
 		}

@@ -1,3 +1,4 @@
+using System;
 using UnityEngine;
 using Xunit;
 
@@ -74,13 +75,19 @@ public class MenuTests : Play
 	public void OptionsSwitchControlsAndAskToRestartForQuality()
 	{
 		Start("X_Menu_Options");
-		string joystick = Run("press AcceleratorOff", "frames 2");
+		Assert.Contains("text BaseTiltAngle: 14°", Run("press TiltUp", "press TiltUp"));
+		string joystick = Run("press AcceleratorOff", "press JoystickRighthand", "seconds 2");
 		Assert.Contains("button TiltUp -> #tilt_up (disabled)", joystick);
-		Assert.DoesNotContain("#joystick_left (disabled)", joystick);
-		Assert.Contains("button RestartNow -> #OK", Run("press QualityHigh", "frames 2"));
-		Run("press RestartLater", "frames 2");
+		Assert.Contains("button JoystickLefthand -> #joystick_left (invisible)", joystick);
+		Assert.Contains("button JoystickRighthand -> #joystick_right" + Environment.NewLine, joystick);
+		Assert.Contains("button RestartNow -> #OK", Run("press QualityHigh"));
+		Run("press RestartLater");
 		Assert.False(PlayerProfile.Current.EnableExtendedVisualEffects);
-		Assert.Contains("text BaseTiltAngle: 13°", Run("press AcceleratorOn", "frames 2", "press TiltUp", "frames 2"));
+		Run("press QualityHigh", "press RestartNow");
+		Assert.True(Engine.QuitRequested);
+		string options = Start("X_Menu_Options") + Run("seconds 2");
+		Assert.Contains("button QualityHigh -> #quality_high" + Environment.NewLine, options);
+		Assert.Contains("button QualityNormal -> #quality_normal (invisible)", options);
 	}
 
 	[Fact]

@@ -155,7 +155,7 @@ public class SeabedTests : Play
 		Run("frames 30", "press StartPlaying", "frames 1");
 		float time = (float)Get("LevelTime"), air = Air;
 		Run("seconds 4");
-		Assert.Equal(air - ((float)Get("LevelTime") - time) / 60f, Air, 3);
+		Assert.Equal(air - ((float)Get("LevelTime") - time) / 60f, Air, 0.001f);
 
 		Func<bool> near = () => Level.SeaHorseBubbles.emit && (Level.Character.position - BubblingSeaHorse().position).magnitude < 1.3f;
 		for (int tries = 0; ; tries++)
@@ -165,7 +165,7 @@ public class SeabedTests : Play
 			air = Air;
 			for (int f = 0; f < 15; f++) Steer(BubblingSeaHorse());
 			if (!near()) continue;
-			Assert.Equal(Mathf.Min(1f, air + ((float)Get("LevelTime") - time) * (1f / 12f - 1f / 60f)), Air, 3);
+			Assert.Equal(Mathf.Min(1f, air + ((float)Get("LevelTime") - time) * (1f / 12f - 1f / 60f)), Air, 0.001f);
 			break;
 		}
 	}

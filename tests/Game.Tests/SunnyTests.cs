@@ -131,4 +131,14 @@ public class SunnyTests : Play
 		Assert.True(best.Success, menu);
 		Assert.True(int.Parse(best.Groups[1].Value) >= points);
 	}
+
+	[Fact]
+	public void SettingsTypedInTheConfigBoxHoldFromTheRestartOn()
+	{
+		Start("Sunny");
+		string box = Run("frames 30", "press StartPlaying", "seconds 1", "key Escape", "seconds 1", "press Configure", "seconds 1");
+		Assert.Contains("CharacterEnergyStart=120", box);
+		Assert.Contains("text GuiEnergy: 3m", Run("type \\nCharacterEnergyStart=2009\\b", "press ConfigRestart", "seconds 2"));
+		Assert.Contains("text GuiEnergy: 3m", Start("Sunny") + Run("seconds 1"));
+	}
 }
