@@ -96,6 +96,7 @@ public class BonusTests : Play
 			global::Level.Seabed, 500, 150, global::Level.Medieval, 1200, 1));
 		var stones = (Transform[])Get("Stones");
 		int rally = 0;
+		float served = 0f;
 		for (int f = 0; f < 20000 && (rally < 2 || (int)Get("pingPong") > 0); f++)
 		{
 			// the stone that the footman sent: stand behind where it lands and kick it once it is down
@@ -103,6 +104,8 @@ public class BonusTests : Play
 			var owners = (Array)Get("stoneOwners");
 			int s = Array.FindIndex(stones, t => t.gameObject.active && owners.GetValue(Array.IndexOf(stones, t)).ToString() == "Opponent");
 			var spot = s < 0 ? Vector3.zero : ((Vector3[])Get("stoneTargets"))[s] - new Vector3(0f, 0f, 0.6f);
+			if (served == 0f && s >= 0 && lerps[s] >= 1f)
+				served = Time.timeSinceLevelLoad;
 			if (s < 0 || lerps[s] >= 2f)
 				Program.Run("tilt -0.13334 0 0");
 			else if (Flat(spot, Level.Character.localPosition) > 0.2f)
@@ -113,6 +116,7 @@ public class BonusTests : Play
 				Program.Run("tilt -0.13334 0 0");
 			rally = Math.Max(rally, (int)Get("pingPong"));
 		}
+		Assert.InRange(served, 0.1f, 8f); // the serve lands within seconds
 		string points = Run("frames 1");
 		var match = Regex.Match(points, "text GuiMatchPoints: (\\d+) points?\ntext GuiMatchPointsOpponent: (\\d+) points?");
 		Assert.True(int.Parse(match.Groups[1].Value) + int.Parse(match.Groups[2].Value) >= rally);

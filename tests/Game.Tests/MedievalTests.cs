@@ -78,6 +78,29 @@ public class MedievalTests : Play
 		Assert.True(total >= points, total + " points in the profile, " + points + " scored");
 	}
 
+	// A stone thrown in falls for four seconds of the level's time; the bee standing where it lands is hurt by it.
+	[Fact]
+	public void AStoneLandsInSecondsAndHurtsTheBeeWhereItLands()
+	{
+		Enter();
+		int s = -1;
+		for (int f = 0; f < 1200 && s < 0; f++)
+		{
+			Program.Run("tilt 0 0 0");
+			s = Array.FindIndex(Castle.Stones, t => t.gameObject.active && Get<float[]>("stoneLerps")[Array.IndexOf(Castle.Stones, t)] < 0.1f);
+		}
+		Assert.True(s >= 0, "no stone thrown in");
+		float thrown = Get<float>("LevelTime");
+		string hurt = "";
+		for (int f = 0; f < 600 && !hurt.Contains("text HurtReason:"); f++)
+		{
+			Steer(Get<Vector3[]>("stoneTargets")[s]);
+			hurt = Program.Show();
+		}
+		Assert.Contains("text HurtReason: A stone rolled over you.", hurt);
+		Assert.InRange(Get<float>("LevelTime") - thrown, 3f, 5f);
+	}
+
 	[Fact]
 	public void TheShieldBlocksWeakHitsAndBreaksOnAStrongOne()
 	{

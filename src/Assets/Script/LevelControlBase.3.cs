@@ -71,7 +71,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 
 	public enum DieReason
 	{
-		Hurt_FallenFromPlatform = 0, Hurt_PushedFromPlatform, Hurt_HitByEnemy, Hurt_RolledOverByStone, HitByRunningBear,
+		Hurt_FallenFromPlatform = 0, Hurt_PushedFromPlatform, Hurt_HitByEnemy, Hurt_RolledOverByStone, HitByRunningBear = Hurt_RolledOverByStone,
 		GameOver_PlatformOverturned, GameOver_EssentialsLost, GameOver_KilledByEnemy, GameOver_HurtByEnemy, GameOver_SmashedByStone,
 		GameOver_Timeout, GameOver_MissionLost, GameOver_MissionWon,
 	}

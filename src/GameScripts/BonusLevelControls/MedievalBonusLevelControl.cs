@@ -564,7 +564,7 @@ public sealed class MedievalBonusLevelControl : BonusLevelControlBase
 			float stoneTimeline = stoneLerps[i];
 			if (!beingKicked && stoneTimeline < 1)
 				{
-				float flySpeedCorrected = Mathf.Clamp(1 - (stoneTargets[i] - stoneOrigins[i]).magnitude / PlatformSurfaceRadius, 0.1f, 1f) * flySpeed * (charIsOwner ? 2 : 1);
+				float flySpeedCorrected = Mathf.Clamp(0.1f, 1f, 1 - (stoneTargets[i] - stoneOrigins[i]).magnitude / PlatformSurfaceRadius) * flySpeed * (charIsOwner ? 2 : 1);
 
 				stoneLerps[i] = Mathf.Clamp01(stoneTimeline + flySpeedCorrected * LevelDeltaTime);
 				tStone.localPosition =

@@ -1560,7 +1560,7 @@ public sealed class MedievalLevelControl : LevelControlBase
                 float BaseStoneMaxDelta = 1.0f;
                 float BaseStoneThrowStretch = 1.0f;
                 Vector3 tgtPos = stoneTargets[i] - stoneOrigins[i];
-                float stoneDeltaDist = Mathf.Clamp(BaseStoneThrowStretch - tgtPos.magnitude / PlatformSurfaceRadius, BaseStoneMinDelta, BaseStoneMaxDelta) * BulletTreeShake * (thrown ? 2.0f : 1.0f);
+                float stoneDeltaDist = Mathf.Clamp(BaseStoneMinDelta, BaseStoneMaxDelta, BaseStoneThrowStretch - tgtPos.magnitude / PlatformSurfaceRadius) * BulletTreeShake * (thrown ? 2.0f : 1.0f);
                 stoneLerps[i] = Mathf.Clamp01(stoneDelta + stoneDeltaDist * LevelDeltaTime);
                 stone.localPosition = Vector3.Lerp(stoneOrigins[i], stoneTargets[i], stoneDelta) + new Vector3(0, Mathf.Sin(stoneDelta * Mathf.PI) * 2.0f, 0.0f);
 
