@@ -63,6 +63,8 @@ public class BonusTests : Play
 		{
 			File.Delete(Environment.GetEnvironmentVariable("GAME_PREFS"));
 			Assert.StartsWith("scene 7 Bonus_Sunny", OpenBonus(global::Level.Sunny, 600, 1));
+			Assert.Contains("text DieReason: Mission failed.", Run("seconds 40")); // a lost run first: it sets no best time
+			Run("press PlayAgain", "seconds 1");
 			Assert.Matches("text GuiEnergy: (1\\d|20)%", Run("seconds 1"));
 			Assert.Equal(0.75f, Level.Character.localScale.x, 2);
 			for (int f = 0; f < 10000 && !(bool)Get("charDead"); f++)
@@ -85,7 +87,6 @@ public class BonusTests : Play
 		Assert.Contains("text DieReason: Mission accomplished!", won);
 
 		string time = Regex.Match(won, "text StatsScoreValue: (\\d+:\\d\\d)").Groups[1].Value;
-		Assert.Contains("text DieReason: Mission failed.", Run("press PlayAgain", "seconds 40"));
 		Assert.Contains("text StatsHighscoreBonusValue: " + time + "\ntext StatsHighscoreBonusUnit: best time", BonusHighscores());
 	}
 
@@ -128,6 +129,20 @@ public class BonusTests : Play
 		string menu = BonusHighscores();
 		Assert.Contains("text StatsHighscoreBonusValue: " + rally + " x\ntext StatsHighscoreBonusUnit: returns in a rally", menu);
 		Assert.Contains("text StatsHighscoreBonusUnit: match points (you / opponent)", menu);
+	}
+
+	// The level goes on behind the game-over box; what it does there is not merged again when the box is left.
+	[Fact]
+	public void ARunLeftFromItsBoxReachesTheProfileOnce()
+	{
+		OpenBonus(global::Level.Sunny, 300, 90, global::Level.Midnight, 400, 120, global::Level.Seabed, 500, 150, global::Level.Medieval, 1200, 1);
+		for (int f = 0; f < 20000 && !(bool)Get("charDead"); f++)
+			Program.Run("frames 1");
+		string box = "";
+		for (int i = 0; i < 10 && !box.Contains("text StatsScoreUnit: match points"); i++)
+			box = Run("seconds 1");
+		string ratio = Regex.Match(box, "text StatsScoreValue: (\\d+ / \\d+)").Groups[1].Value;
+		Assert.Contains("text StatsHighscoreBonusValue: " + ratio + "\ntext StatsHighscoreBonusUnit: match points", BonusHighscores());
 	}
 
 	[Fact]

@@ -204,7 +204,8 @@ public abstract partial class LevelControlBase : MonoBehaviour
             bullets.Clear();
         }
 
-        player.Merge(stats, true, lastDieReason != LevelControlBase.DieReason.GameOver_MissionLost);
+        if (!charDead || lastDieReason < DieReason.GameOver_PlatformOverturned) // a game over has merged the run already
+            player.Merge(stats, true, lastDieReason != LevelControlBase.DieReason.GameOver_MissionLost);
 
         Time.timeScale = timeBaseScale = 1f;
         Shader.globalMaximumLOD = int.MaxValue;

@@ -69,7 +69,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 		Maggot, Pig, Piranha, Shell, Stone, SwordFish, Thief, TourneyKnight, WhiteSheep, Witch, Zombie,
 	}
 
-	public enum DieReason
+	public enum DieReason // the hurts, then the game overs
 	{
 		Hurt_FallenFromPlatform = 0, Hurt_PushedFromPlatform, Hurt_HitByEnemy, Hurt_RolledOverByStone, HitByRunningBear = Hurt_RolledOverByStone,
 		GameOver_PlatformOverturned, GameOver_EssentialsLost, GameOver_KilledByEnemy, GameOver_HurtByEnemy, GameOver_SmashedByStone,

@@ -698,7 +698,7 @@ public class Statistics
         {
             this.levelTimesPlayed += session.levelTimesPlayed;
             session.levelTimesPlayed = 0;
-            if (successfully || this.levelBestTime == 0)
+            if (successfully || this.levelBestTime == 0 && this.level != Level.Bonus_Sunny)
             {
                 if (session.levelTimeSpent > 0)
                 {
