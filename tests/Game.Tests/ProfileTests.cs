@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
@@ -66,17 +67,32 @@ public class ProfileTests : Play
 		Assert.Contains("text ActiveProfile: Arcade mode", Run("press Arcade", "seconds 1"));
 	}
 
+	// The saved profile of normal mode given another first setting, as a player could edit it in the prefs file.
+	static void ChangeOutsideTheGame()
+	{
+		string prefs = Environment.GetEnvironmentVariable("GAME_PREFS");
+		File.WriteAllText(prefs, Regex.Replace(File.ReadAllText(prefs), "^PlayerProfile.Normal\ts\ta5:i", "${0}1", RegexOptions.Multiline));
+	}
+
+	// A profile changed outside the game goes to no backup when the game is quit; the last one the game saved is restored.
 	[Fact]
 	public void BackupIsRestoredFromTheHelpPage()
 	{
 		Start("0");
 		PlayerProfile.Current.EnableMusic = false;
 		Run("press Quit", "frames 2");
-		Start("X_Menu_Help");
-		PlayerProfile.Current.EnableMusic = true;
+		ChangeOutsideTheGame();
+		for (int i = 0; i < 3; i++)
+		{
+			Start("0");
+			Run("press Quit", "frames 2");
+		}
+		Start("Sunny");
+		Assert.StartsWith("scene 15 X_Menu_Help", Run("seconds 2"));
 		Assert.Contains("button Restore -> #RESTOREBACKUP", Run("seconds 1", "click 200 314", "frames 2", "click 200 254", "frames 2"));
 		Assert.StartsWith("scene 0 X_Menu_Main", Run("press Restore", "frames 2"));
 		Assert.False(PlayerProfile.Current.EnableMusic);
+		Assert.StartsWith("scene 1 Sunny", Run("load Sunny", "seconds 2"));
 	}
 
 	[Fact]
@@ -86,8 +102,7 @@ public class ProfileTests : Play
 		PlayerProfile.Current.EnableVibration = false;
 		LevelControlBase.TimedCacheState.UpdateState(true);
 		Assert.Equal(LevelControlBase.LevelCacheResult.Verified, LevelControlBase.TimedCacheState.Result);
-		string prefs = Environment.GetEnvironmentVariable("GAME_PREFS");
-		File.WriteAllText(prefs, File.ReadAllText(prefs).Replace("PlayerProfile.Normal\ts\ta5:i", "PlayerProfile.Normal\ts\ta5:i1"));
+		ChangeOutsideTheGame();
 		Start("0");
 		LevelControlBase.TimedCacheState.UpdateState(true);
 		Assert.Equal(LevelControlBase.LevelCacheResult.Different, LevelControlBase.TimedCacheState.Result);

@@ -62,9 +62,12 @@ public class PlayerProfile
 		PlayerPrefs.Save();
 	}
 
-	/// <summary>Shifts the backups one generation back and copies the saved profiles of all modes into generation 0.</summary>
+	/// <summary>Shifts the backups one generation back and copies the saved profiles of all modes into generation 0, while the saved profiles verify.</summary>
 	public static void SaveBackup()
 	{
+		LevelControlBase.TimedCacheState.UpdateState(true);
+		if (LevelControlBase.TimedCacheState.Result != LevelControlBase.LevelCacheResult.Verified)
+			return;
 		for (int history = BackupHistory - 1; history >= 0; history--)
 			foreach (var key in SavedKeys())
 				CopyKey(history == 0 ? key : "Backup" + (history - 1) + "." + key, "Backup" + history + "." + key);
