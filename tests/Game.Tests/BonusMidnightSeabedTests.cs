@@ -30,9 +30,7 @@ public class BonusMidnightSeabedTests : Play
 	// One frame of running towards a point of the platform; true once within reach.
 	static bool StepTo(Vector3 to, float within)
 	{
-		var d = to - Level.Character.localPosition;
-		d.y = 0f;
-		if (d.magnitude < within)
+		if (Playing.Flat(to, Level.Character.localPosition) < within)
 		{
 			Program.Run("tilt 0 0 0");
 			return true;

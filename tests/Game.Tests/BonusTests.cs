@@ -12,8 +12,6 @@ public class BonusTests : Play
 
 	static object Get(string name) { return Playing.Get(Level, name); }
 
-	static float Flat(Vector3 a, Vector3 b) { a.y = b.y = 0f; return (a - b).magnitude; }
-
 	static void Steer(Vector3 to) { Playing.Steer(Level, to); }
 
 	// The nearest clock or heart that can be collected and is wanted, null if none.
@@ -26,7 +24,7 @@ public class BonusTests : Play
 			var states = (Array)Get(set == "Clocks" ? "clockStates" : "heartStates");
 			for (int i = 0; i < items.Length; i++)
 				if (items[i].gameObject.active && states.GetValue(i).ToString() == "Collectable" && wanted(items[i])
-					&& (!best || Flat(items[i].localPosition, Level.Character.localPosition) < Flat(best.localPosition, Level.Character.localPosition)))
+					&& (!best || Playing.Flat(items[i].localPosition, Level.Character.localPosition) < Playing.Flat(best.localPosition, Level.Character.localPosition)))
 					best = items[i];
 		}
 		return best;
@@ -75,7 +73,7 @@ public class BonusTests : Play
 				var spot = bonus ? bonus.localPosition : thief ? thief.localPosition * (1f - 0.7f / thief.localPosition.magnitude) : Vector3.zero;
 				if (!bonus && !thief)
 					Program.Run("tilt -0.13334 0 0");
-				else if (Flat(spot, Level.Character.localPosition) > 0.4f)
+				else if (Playing.Flat(spot, Level.Character.localPosition) > 0.4f)
 					Steer(spot);
 				else
 					Run("tilt -0.13334 0 0", "key Space", "frames 40");
@@ -109,7 +107,7 @@ public class BonusTests : Play
 				served = Time.timeSinceLevelLoad;
 			if (s < 0 || lerps[s] >= 2f)
 				Program.Run("tilt -0.13334 0 0");
-			else if (Flat(spot, Level.Character.localPosition) > 0.2f)
+			else if (Playing.Flat(spot, Level.Character.localPosition) > 0.2f)
 				Steer(spot);
 			else if (lerps[s] >= 1f)
 				Run("tilt -0.13334 0 0", "key Space", "frames 20");
@@ -170,9 +168,9 @@ public class BonusTests : Play
 			float at = Mathf.Atan2(rider.x, rider.z), away = Mathf.DeltaAngle(Mathf.Atan2(yeti.x, yeti.z) * Mathf.Rad2Deg, at * Mathf.Rad2Deg);
 			if (Mathf.Abs(away) < 150f)
 				side = Mathf.Sign(away);
-			if (flag && Flat(flag.localPosition, yeti) > Flat(flag.localPosition, rider) + 1f)
+			if (flag && Playing.Flat(flag.localPosition, yeti) > Playing.Flat(flag.localPosition, rider) + 1f)
 				Steer(flag.localPosition);
-			else if (Flat(rider, Vector3.zero) < 2f)
+			else if (Playing.Flat(rider, Vector3.zero) < 2f)
 				Steer(-yeti);
 			else
 				Steer(new Vector3(Mathf.Sin(at + side * 0.8f), 0f, Mathf.Cos(at + side * 0.8f)) * 4.5f);
@@ -186,7 +184,7 @@ public class BonusTests : Play
 		Assert.Matches("text GuiEnergy: 1?\\d\\d%\ntext GuiEnergyChanges\\d: \\+\\d+%", flagTaken);
 		Assert.True(jump > 1f);
 		Assert.Matches("text DieReason: Mission (accomplished!|failed.)", Run("frames 1"));
-		Assert.True(Flat(Level.Character.localPosition, ((Transform)Get("Yeti")).localPosition) < 1.5f);
+		Assert.True(Playing.Flat(Level.Character.localPosition, ((Transform)Get("Yeti")).localPosition) < 1.5f);
 		int flags = (int)Get("cntFlagInc"), top = Mathf.RoundToInt((float)Get("maxSpeed"));
 		string menu = BonusHighscores();
 		Assert.Contains("text StatsHighscoreBonusValue: " + top + "\ntext StatsHighscoreBonusUnit: top speed", menu);

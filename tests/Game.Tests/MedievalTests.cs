@@ -10,19 +10,13 @@ public class MedievalTests : Play
 
 	static T Get<T>(string name) { return (T)Playing.Get(Castle, name); }
 
-	static float Distance(Vector3 a, Vector3 b)
-	{
-		a.y = b.y = 0f;
-		return (a - b).magnitude;
-	}
-
 	static void Steer(Vector3 to) { Playing.Steer(Castle, to); }
 
 	// Runs at the knight and slashes again and again (the combo goes on while the key is pressed again in time).
 	static void Attack(Transform knight, int frame)
 	{
 		Steer(knight.localPosition);
-		if (Distance(knight.localPosition, Castle.Character.localPosition) < 3f && frame % 6 == 0)
+		if (Playing.Flat(knight.localPosition, Castle.Character.localPosition) < 3f && frame % 6 == 0)
 			Program.Run("key Space");
 	}
 
@@ -61,7 +55,7 @@ public class MedievalTests : Play
 				continue;
 			Transform k = null;
 			foreach (var e in new[] { lvl.KnightDefensive, lvl.KnightOffensive, lvl.KnightHunter })
-				if (e.gameObject.active && e.localPosition.magnitude < 7f && (!k || Distance(e.localPosition, lvl.Character.localPosition) < Distance(k.localPosition, lvl.Character.localPosition)))
+				if (e.gameObject.active && e.localPosition.magnitude < 7f && (!k || Playing.Flat(e.localPosition, lvl.Character.localPosition) < Playing.Flat(k.localPosition, lvl.Character.localPosition)))
 					k = e;
 			if (k) Attack(k, f); else Program.Run("tilt 0 0 0");
 			messaged |= System.Text.RegularExpressions.Regex.IsMatch(Program.Show(), "text GuiEnergyChanges.: (Blocked|Parried|Strike!|Shield broken!|Armour broken!|Beaten!)");
@@ -164,7 +158,7 @@ public class MedievalTests : Play
 			var stone = lvl.Stones[s].localPosition;
 			int a = -1;
 			for (int i = 0; i < 3; i++)
-				if (archers[i].gameObject.active && (a < 0 || Distance(archers[i].localPosition, stone) < Distance(archers[a].localPosition, stone)))
+				if (archers[i].gameObject.active && (a < 0 || Playing.Flat(archers[i].localPosition, stone) < Playing.Flat(archers[a].localPosition, stone)))
 					a = i;
 			if (a < 0)
 			{
@@ -175,12 +169,12 @@ public class MedievalTests : Play
 			dir.y = 0f;
 			dir.Normalize();
 			var bee = lvl.Character.localPosition;
-			if (Distance(stone - dir * 2.2f, bee) > 0.4f && Vector3.Dot((bee - stone).normalized, -dir) < 0.9f)
+			if (Playing.Flat(stone - dir * 2.2f, bee) > 0.4f && Vector3.Dot((bee - stone).normalized, -dir) < 0.9f)
 				Steer(stone - dir * 2.2f);
 			else
 			{
 				Steer(stone);
-				if (Distance(stone, bee) < 1.7f)
+				if (Playing.Flat(stone, bee) < 1.7f)
 					Run("key Space", "frames 30");
 			}
 		}

@@ -92,11 +92,13 @@ public static class Playing
 		}
 	}
 
-	public static float Distance(LevelControlBase lvl, Transform e)
+	public static float Distance(LevelControlBase lvl, Transform e) { return Flat(e.localPosition, lvl.Character.localPosition); }
+
+	// The distance of two points of the platform, seen from above.
+	public static float Flat(Vector3 a, Vector3 b)
 	{
-		var d = e.localPosition - lvl.Character.localPosition;
-		d.y = 0f;
-		return d.magnitude;
+		a.y = b.y = 0f;
+		return (a - b).magnitude;
 	}
 }
 
