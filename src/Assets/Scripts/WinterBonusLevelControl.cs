@@ -290,7 +290,7 @@ public sealed class WinterBonusLevelControl : BonusLevelControlBase
 		MarkWithShadow(ShadowPriority.Shadow_PrimaryItem, Yeti.localPosition, true, 1.5f);
 	}
 
-	protected override IEnumerable<Transform> LevelCustomEntities { get { foreach (Transform[] set in new Transform[][] { Fairies, Pigs, new Transform[] { Yeti } }) foreach (Transform t in set) { yield return t; }; yield return Yeti; } }
+	protected override IEnumerable<Transform> LevelCustomEntities { get { foreach (Transform[] set in new Transform[][] { Fairies, Pigs, new Transform[] { Yeti } }) foreach (Transform t in set) { yield return t; }; } }
 	protected override IEnumerable<Transform> LevelCustomEnemyEntities { get { foreach (Transform[] set in new Transform[][] { Fairies, Pigs }) foreach (Transform t in set) { yield return t; }; } }
 
 	// no block at spawn point

@@ -302,12 +302,12 @@ public sealed class MedievalBonusLevelControl : BonusLevelControlBase
 
 			if (forKnight)
 				{//  own field =  y is negative
-				if (probe.y > 0 || probe.y > FieldRadiusHeight)
+				if (probe.y > 0 || probe.y < -FieldRadiusHeight)
 					continue;
 				}
 			else
 				{//  own field = y is positive
-				if (probe.y < 0 || probe.y < -FieldRadiusHeight)
+				if (probe.y < 0 || probe.y > FieldRadiusHeight)
 					continue;
 				}
 
@@ -522,7 +522,7 @@ public sealed class MedievalBonusLevelControl : BonusLevelControlBase
 		float falldownTouch = StoneFalldownTouchTimeout;
 
 		int enabledCount = 0;
-		int stonesShowing = (opponentMatchPoints < 10) ? (charMatchPoints < 30 ? 1 : 2) : Mathf.Max(1, Mathf.RoundToInt(charMatchPoints / opponentMatchPoints));
+		int stonesShowing = (opponentMatchPoints < 10) ? (charMatchPoints < 30 ? 1 : 2) : Mathf.Max(1, Mathf.RoundToInt((float)charMatchPoints / opponentMatchPoints));
 
 		for (int i = 0, iEnd = Stones.Length; i < iEnd; i++)
 			{

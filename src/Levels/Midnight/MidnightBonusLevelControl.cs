@@ -771,11 +771,11 @@ public sealed class MidnightBonusLevelControl : BonusLevelControlBase {
 			
 			// Display all current states and clear all that ran out
 			remaining = 0;
+			decalSize = Mathf.MoveTowards(decalSize, Mathf.Abs(Mathf.Sin(LevelTime * 2f)) * (memoryFirst == -1 ? 0.1f : 0.5f), LevelDeltaTime);
 			for (int i = 0; i < L; i++) {
 				if (memoryState[i] == MemoryFieldState.Covered) {
 					remaining++;
 					
-					decalSize = Mathf.MoveTowards(decalSize, Mathf.Abs(Mathf.Sin(LevelTime * 2f)) * (memoryFirst == -1 ? 0.1f : 0.5f), LevelDeltaTime);
 					if (GetSpotNearby() == GraveSpawnPoints[i]) {
 						MarkAsQuestItem(Quads[memoryIndex[i]].localPosition, true, 1.5f, decalSize);
 					} else {

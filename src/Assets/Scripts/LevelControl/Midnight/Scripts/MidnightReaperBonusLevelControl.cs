@@ -190,7 +190,7 @@ public sealed class MidnightReaperBonusLevelControl : BonusLevelControlBase
             {
                 EnableEntity(RayOfRelease);
                 Vector3 pos = GetRandomPlatformPosition(SpawnRadiusRayFrom, SpawnRadiusRayTo);
-                pos.y = GetPlatformSurface(RayOfRelease.localPosition);
+                pos.y = GetPlatformSurface(pos);
                 RayOfRelease.localPosition = pos;
             }
             MarkSpot(RayOfRelease.localPosition, true, RayReleaseRadius);
