@@ -42,6 +42,15 @@ public class BaseTests : Play
 	}
 
 	[Fact]
+	public void AScoreShowsInTheNextFreeTextPastAnEmptySlot()
+	{
+		var lvl = Begin();
+		lvl.GuiEnergyChanges[0] = null; // a slot of the scene's array left empty
+		lvl.PrintScore(lvl.Character.position, 5f, " points");
+		Assert.Contains("text GuiEnergyChanges1: +5 points", Run("frames 1"));
+	}
+
+	[Fact]
 	public void EnergyRunsDownADeathCostsHalfAndAHurtWithoutEnergyEndsTheRun()
 	{
 		var lvl = Begin();

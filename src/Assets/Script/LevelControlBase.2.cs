@@ -567,7 +567,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
             {
                 j = 0;
                 count = shadowDecalsRegistered[i];
-                for (; j < count; j++)
+                for (; j < count && rendererShadow < currentShadowBlobs; j++)
                 {
                     d = shadowDecals[i, j];
                     d.ApplyShadow(currentMaterial, rendererShadow++);

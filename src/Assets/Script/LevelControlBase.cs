@@ -293,7 +293,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 					steeringArea = new Rect(40, Screen.height - 128 - 40, 128, 128);
 					steeringWindow = new Rect(0, Screen.height - Screen.height/4, Screen.width/4, Screen.height/4);
 				}
-				steeringStickArea = new Rect(steeringArea.xMin + 64 - 24, steeringArea.yMin + 64 - 24, 128, 128);
+				steeringStickArea = new Rect(steeringArea.xMin + 64 - 24, steeringArea.yMin + 64 - 24, 48, 48);
 			}
 		}
 		else

@@ -159,7 +159,7 @@ public abstract partial class LevelControlBase:MonoBehaviour {
 	/// <param name="farFirst">If set to <c>true</c> targets far away are stronger prioritized than near targets.</param>
 	/// <param name="entities">A list of transforms on that the query is executed.</param>
 	public Transform TargetWorldObject(Vector3 wposFrom, Vector3 forward, float reach, float fovDeg, bool farFirst, IEnumerable<Transform> entities) {
-		float anglerad = Mathf.Clamp01(Mathf.Abs(fovDeg) / 180);
+		float anglerad = Mathf.Cos(Mathf.Min(Mathf.Abs(fovDeg), 180) * Mathf.Deg2Rad / 2);
 		float best = -1;
 		float bestDist = farFirst? 0f : reach;
 		Transform target = null;
@@ -331,6 +331,9 @@ public abstract partial class LevelControlBase:MonoBehaviour {
 	protected bool MarkAsDangerous(Vector3 localPos, bool putDecalOnSurface, float size, float critical = 0f) {
 		if (MarkerDangerPrototype) {
 			if (markersRegistered[2] < 16) {
+				if (putDecalOnSurface) {
+					localPos.y = GetPlatformSurface(localPos);
+				}
 				markers[2,markersRegistered[2]++] = new Decal(localPos, size, critical);
 				return true;
 			}
@@ -496,7 +499,7 @@ public abstract partial class LevelControlBase:MonoBehaviour {
 			if (actionUnImmunes && stats.IsImmune) {
 				stats.SetImmune(0);
 			}
-			if (actionUnblocks && charBlockTime < LevelTime) {
+			if (actionUnblocks && charBlockTime > LevelTime) {
 				charBlockTime = 0;
 			}
 		}
@@ -689,7 +692,7 @@ public abstract partial class LevelControlBase:MonoBehaviour {
 				guiEnergyChangeP = i;
 				guiEnergyChange = guiEnergyChangeO;
 				break;
-			} else if (guiEnergyChangeAlphaMin > guiEnergyChangeO.material.color.a) {
+			} else if (guiEnergyChangeO && guiEnergyChangeAlphaMin > guiEnergyChangeO.material.color.a) {
 				guiEnergyChangeP = i;
 				guiEnergyChangeAlphaMin = guiEnergyChangeO.material.color.a;	
 			}

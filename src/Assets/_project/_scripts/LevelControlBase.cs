@@ -99,7 +99,7 @@ public abstract partial class LevelControlBase : MonoBehaviour {
 						float angle0 = LevelTime * 2 + PI2 / bonusCount * bonusNum0;
 						Vector3 offset0 = new Vector3(Mathf.Sin(angle0) * (0.03f * bonusCount), 0.5f, Mathf.Cos(angle0) * (0.03f * bonusCount));
 						bonus.localPosition = Vector3.MoveTowards(bonus.localPosition, owner0.localPosition + offset0, BonusDragSpeedPerSec * LevelDeltaTime);
-						bonus.localRotation = Quaternion.LookRotation(new Vector3(offset0.x, 0.0f, offset0.y), Vector3.up);
+						bonus.localRotation = Quaternion.LookRotation(new Vector3(offset0.x, 0.0f, offset0.z), Vector3.up);
 						bonus.localScale = Vector3.MoveTowards(bonus.localScale, new Vector3(0.334f, 0.334f, 0.334f), 0.5f * LevelDeltaTime); // 0.334f == 50.1 / 150.3
 					} else { // drop item
 						heartOwners[i] = null;
@@ -368,11 +368,11 @@ public abstract partial class LevelControlBase : MonoBehaviour {
 				}
 			}
 			Vector3 characterPos0 = Character.localPosition;
-			Vector3 dir0 = characterPos0 - hunterPos;
 			if (ignoreHeight) {
 				targetPos0.y = hunterPos.y;
 				characterPos0.y = hunterPos.y;
 			}
+			Vector3 dir0 = characterPos0 - hunterPos;
 			Vector3 dir100 = targetPos0 - hunterPos;
 			float distanceArriveHunter0 = dir100.magnitude;
 			float distanceArriveCharacter0 = dir0.magnitude;

@@ -334,7 +334,7 @@ public abstract partial class LevelControlBase
             if (source.isPlaying)
             {
                 source.Stop();
-                if (source.gameObject.GetType() == typeof(GameObject))
+                if (source.gameObject != go)
                 {
                     Destroy( source.gameObject );
                 }
@@ -360,7 +360,7 @@ public abstract partial class LevelControlBase
             if (source.isPlaying && Array.IndexOf(sounds, source.clip) != -1)
             {
                 source.Stop();
-                if (source.gameObject.GetType() == typeof(GameObject))
+                if (source.gameObject != go)
                 {
                     Destroy( source.gameObject );
                 }

@@ -167,7 +167,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 			Animate(Character, CharAniShoot);
 			stats.AnnounceShotFired();
 
-			Vector3 bulletPos = Character.position + Character.InverseTransformDirection(new Vector3(-0.5f, 0.5f, 0.2f));
+			Vector3 bulletPos = Character.position + Character.TransformDirection(new Vector3(-0.5f, 0.5f, 0.2f));
 			Vector3 bulletRot = Character.forward;
 			bulletRot.y = Random.Range(0.0f, 0.375f);
 			bulletRot.Normalize();

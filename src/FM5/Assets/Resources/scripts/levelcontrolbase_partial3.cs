@@ -170,7 +170,8 @@ public abstract partial class LevelControlBase : MonoBehaviour
             if ((flags & TimedEventFlags.StartIfNew) == TimedEventFlags.StartIfNew)
             {
                 timedEvents[instanceId] = events = new Dictionary<EventCode, TimedEvent>(1);
-				timedEventsLastTime[instanceId] = new Dictionary<EventCode, float>(1);
+				if (!timedEventsLastTime.ContainsKey(instanceId))
+					timedEventsLastTime[instanceId] = new Dictionary<EventCode, float>(1);
 			}
             else
             {
