@@ -73,21 +73,20 @@ public static class Program
 		Frames(2); // a menu acts on a click in the pass after it, and takes no input in that pass
 	}
 
-	// The middle of the active button whose name or action is NAME.
+	// The middle of the active button whose name or action is NAME and that can be pressed.
 	static void Press(string name)
 	{
 		foreach (GUITexture b in Object.FindObjectsOfType(typeof(GUITexture)))
 		{
 			string action = null;
-			Button(b, ref action);
-			if (b.name == name || action == name)
+			if (Button(b, ref action) && (b.name == name || action == name))
 			{
 				Rect r = b.GetScreenRect();
 				Click(r.x + r.width / 2f, r.y + r.height / 2f);
 				return;
 			}
 		}
-		Console.Error.WriteLine("No button " + name);
+		Console.Error.WriteLine("No button " + name + " that can be pressed");
 	}
 
 	// The button's action in an active menu (Buttons[i] <-> LevelSwitchTos[i]) and whether it can be pressed.

@@ -9,8 +9,8 @@ namespace UnityEngine
 		public int pixelHeight { get { return Screen.height; } }
 		public float aspect { get { return (float)pixelWidth / pixelHeight; } }
 
-		// The camera that draws the frame: the first enabled one on an active object.
-		public static Camera current
+		// The main camera: the first enabled one on an active object (a scene here has one camera and no tags).
+		public static Camera main
 		{
 			get
 			{

@@ -104,7 +104,7 @@ public abstract class GUIMessageBase : MenuControlBase
     {
         base.Update();
 
-        if (StatsScoreValue && StatsScoreUnit)
+        if (StatsScoreValue && StatsScoreUnit && scores != null)
         {
             if (Time.realtimeSinceStartup > nextScoreTime)
             {

@@ -103,12 +103,12 @@ public class BestiaryMenuControl : MenuControlBase
 
 	protected virtual void LateUpdate()
 	{
-		if (Camera.current == null)
+		if (Camera.main == null)
 		{
 			return;
 		}
 
-		Quaternion CameraRotation = Camera.current.transform.localRotation;
+		Quaternion CameraRotation = Camera.main.transform.localRotation;
 
 		for (int i = 0; i < this.CameraFacing.Length; i++)
 		{

@@ -789,7 +789,7 @@ public class HelpMenuControl : MenuControlBase
                             style.lineHeight), String.Empty, GUIStyle.none))
                         menu.SelectedTopicIndex = i;
                 }
-                cy += DrawText.NormalText.lineHeight + (20f * uiDownScaleY);
+                cy += style.lineHeight + (20f * uiDownScaleY);
             }
         }
     }
