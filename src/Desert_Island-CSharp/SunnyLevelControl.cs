@@ -366,7 +366,7 @@ public sealed class SunnyLevelControl : LevelControlBase
             }
 
             MarkIfQuestItem(e, 1.5f);
-            MarkWithShadow(ShadowPriority.Shadow_PrimaryItem, Platform.InverseTransformPoint(e.localPosition - new Vector3(0, StoneOffsetHeight, 0)), true, StoneRanges[i] * 2);
+            MarkWithShadow(ShadowPriority.Shadow_PrimaryItem, Platform.InverseTransformPoint(e.position - new Vector3(0, StoneOffsetHeight, 0)), true, StoneRanges[i] * 2);
 
             bool stillInGame = ApplyPlatformPhysics(e, 0.5f, false, false, false, new Vector3(0, StoneOffsetHeight, 0));
             if(!stillInGame)

@@ -979,6 +979,7 @@ public sealed class MedievalLevelControl : LevelControlBase
             {
                 Animate(KnightDefensive, KnightDefensiveAniIdle);
                 yield return null;
+                continue;
             }
 
             Vector3 charAt = Character.localPosition + charSpeed * 20;

@@ -1026,7 +1026,7 @@ public sealed class SeabedLevelControl : LevelControlBase
 		}
 
 		// animate motion
-		Animate(Shark, isChasing ? SharkAniAttack : SharkAniSwim, 0.5f + d / 12.8f * LevelDeltaTime);
+		Animate(Shark, isChasing ? SharkAniAttack : SharkAniSwim, 0.5f + d / (12.8f * LevelDeltaTime));
 	}
 
 	private void UpdateJellyFish()
