@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
@@ -95,9 +94,8 @@ public class BonusTests : Play
 		Assert.StartsWith("scene 10 Bonus_Medieval", OpenBonus(global::Level.Sunny, 300, 90, global::Level.Midnight, 400, 120,
 			global::Level.Seabed, 500, 150, global::Level.Medieval, 1200, 1));
 		// a return from close to the net is not aimed beyond the other baseline (with no aim inside the field it is a miss)
-		var aim = typeof(MedievalBonusLevelControl).GetMethod("CalculateTarget", BindingFlags.Instance | BindingFlags.NonPublic);
-		Assert.True(((Vector3)aim.Invoke(Level, new object[] { new Vector3(0f, 0f, -1f), 1f, new Vector3(0f, 0f, 4.25f), false })).z <= 5f);
-		Assert.True(((Vector3)aim.Invoke(Level, new object[] { new Vector3(0f, 0f, 1f), 1f, new Vector3(0f, 0f, -4.25f), true })).z >= -5f);
+		Assert.True(((Vector3)ProfileTests.Call(Level, "CalculateTarget", new Vector3(0f, 0f, -1f), 1f, new Vector3(0f, 0f, 4.25f), false)).z <= 5f);
+		Assert.True(((Vector3)ProfileTests.Call(Level, "CalculateTarget", new Vector3(0f, 0f, 1f), 1f, new Vector3(0f, 0f, -4.25f), true)).z >= -5f);
 		var stones = (Transform[])Get("Stones");
 		int rally = 0;
 		float served = 0f;

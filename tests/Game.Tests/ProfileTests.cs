@@ -21,10 +21,10 @@ public class ProfileTests : Play
 		PlayerProfile.Current.Merge(session, true, true);
 	}
 
-	static void Call(object target, string method, params object[] args)
+	public static object Call(object target, string method, params object[] args)
 	{
 		var types = Array.ConvertAll(args, a => a.GetType());
-		target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic, null, types, null).Invoke(target, args);
+		return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic, null, types, null).Invoke(target, args);
 	}
 
 	[Fact]
