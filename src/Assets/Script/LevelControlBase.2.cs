@@ -217,8 +217,8 @@ public abstract partial class LevelControlBase : MonoBehaviour
         float offsetRotAxisX = Mathf.Clamp(platformMassCenterOffset.x / PlatformSurfaceRadius, -1f, 1f) * maxTilt;
         float offsetRotAxisZ = Mathf.Clamp(platformMassCenterOffset.z / PlatformSurfaceRadius, -1f, 1f) * maxTilt;
         Quaternion offsetRot = Quaternion.AngleAxis(offsetRotAxisX, Vector3.back) * Quaternion.AngleAxis(offsetRotAxisZ, Vector3.right);
-        Platform.rotation = Quaternion.Lerp(Platform.rotation, offsetRot, 0.100000024f);
-        platformCurrentTilt = Vector3.Lerp(platformCurrentTilt, new Vector3(offsetRotAxisZ, 0, -offsetRotAxisX), 0.100000024f);
+        Platform.rotation = Quaternion.Lerp(Platform.rotation, offsetRot, 1f - PlatformInertia);
+        platformCurrentTilt = Vector3.Lerp(platformCurrentTilt, new Vector3(offsetRotAxisZ, 0, -offsetRotAxisX), 1f - PlatformInertia);
         if (!platformOverturned)
             platformMassCenterOffset = Vector3.zero;
     }
@@ -229,7 +229,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
         {
             cameraExtraHeight = Mathf.MoveTowards(cameraExtraHeight, Mathf.Min(3f, CameraExtraHeight), 4f * LevelDeltaTime);
             cameraExtraDistance = Mathf.MoveTowards(cameraExtraDistance, Mathf.Min(-2f, CameraExtraDistance), 2f * LevelDeltaTime);
-            cameraLookAt = Vector3.MoveTowards(cameraLookAt, Vector3.ClampMagnitude((charDead ? Platform.position : Character.position), PlatformSurfaceRadius * BulletTreeShake) + CameraLookAtOffset, 3f * LevelDeltaTime);
+            cameraLookAt = Vector3.MoveTowards(cameraLookAt, Vector3.ClampMagnitude((charDead ? Platform.position : Character.position), PlatformSurfaceRadius * 0.25f) + CameraLookAtOffset, 3f * LevelDeltaTime);
         }
         else
         {
@@ -243,7 +243,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 
         Vector3 platformToCenterOffset = Platform.position;
         Vector3 charToCenterOffsetVector = idleCamera ? Vector3.zero : (Character.position - platformToCenterOffset);
-        bool charFarFromCenter = charToCenterOffsetVector.magnitude / PlatformSurfaceRadius > 0.1f;
+        bool charFarFromCenter = charToCenterOffsetVector.magnitude / PlatformSurfaceRadius > CameraMinCharacterCenterDistanceFactor;
         Vector3 cameraOffsetVector = Camera.position - platformToCenterOffset;
 
         float cameraCurrentDirectionDeg = (PIH - Mathf.Atan2(cameraOffsetVector.z, cameraOffsetVector.x)) * Mathf.Rad2Deg;
@@ -257,7 +257,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
         Vector3 oldSteps = platformToCenterOffset + new Vector3(0f, (platformCurrentTilt.magnitude / 90f * 2f) * PlatformSurfaceRadius + cameraExtraHeight, PlatformSurfaceRadius + cameraExtraDistance);
         Camera.position = rotationClampedDelta * (oldSteps);
 
-        cameraShake = Mathf.MoveTowards(cameraShake, CameraSteadyShake, 0.5f * timeStepped);
+        cameraShake = Mathf.MoveTowards(cameraShake, CameraSteadyShake, CameraStabilizePerSec * timeStepped);
         Vector3 shakeOffset = Vector3.down * Mathf.Sin(LevelTime * (1f + cameraShake * cameraShake)) * (cameraShake / 4f);
 
         Camera.LookAt(cameraLookAt + shakeOffset, Vector3.up);
@@ -303,16 +303,14 @@ public abstract partial class LevelControlBase : MonoBehaviour
     {
         for (int i = 0; i < bullets.Count; i++)
         {
-            KeyValuePair<GameObject, Transform> bKP = bullets[i];
-            Transform bullet = bKP.Key.transform;
-            KeyValuePair<GameObject, Transform> aKP = bullets[i];
-            Transform arrow = aKP.Value;
+            Transform bullet = bullets[i].Key.transform;
+            Transform arrow = bullets[i].Value;
             Transform hit = null;
             if (arrow && IsEntityEnabled(arrow) && !IsEntityDisposing(arrow))
             {
                 Vector3 bPos = bullet.position;
                 Vector3 aPos = arrow.position + new Vector3(0, 0.75f, 0);
-                float bulletSpeed = 20f;
+                float bulletSpeed = BulletMaxSpeedPerSec;
                 Vector3 heroToBullet = (Character.position - bullet.position);
                 Vector3 towards = Vector3.MoveTowards(bPos, aPos, bulletSpeed * Mathf.Clamp(heroToBullet.magnitude / (PlatformSurfaceRadius), 0.01f, 1f) * LevelDeltaTime);
                 bullet.position = towards;
@@ -324,14 +322,14 @@ public abstract partial class LevelControlBase : MonoBehaviour
             }
             else
             {
-                bullet.position += bullet.forward * (20f * Mathf.Clamp((Character.position - bullet.position).magnitude / (PlatformSurfaceRadius), 0.01f, 1f) * LevelDeltaTime);
+                bullet.position += bullet.forward * (BulletMaxSpeedPerSec * Mathf.Clamp((Character.position - bullet.position).magnitude / (PlatformSurfaceRadius), 0.01f, 1f) * LevelDeltaTime);
                 hit = GetWorldObjectAt(bullet.position, 1.5f, true, ActiveEnemyEntities);
             }
 
             bool tryReach = hit;
             if (tryReach)
             {
-                UpdateCharacter_HandleKickHit(hit, bullet.forward, 10f, 0);
+                UpdateCharacter_HandleKickHit(hit, bullet.forward, BulletHitForce, 0);
             }
 
             if (tryReach || (bullet.position - Character.position).magnitude > BulletMaxReach)

@@ -4,7 +4,6 @@ using UnityEngine;
 
 public abstract partial class LevelControlBase : MonoBehaviour
 {
-	// ---- the nested types and members that the other pieces use ----
 	protected const float PI = Mathf.PI;
 
 	[Flags]

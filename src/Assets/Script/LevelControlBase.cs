@@ -13,7 +13,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 		initialized = true;
 		
 		Application.targetFrameRate = FrameRate;
-		Screen.sleepTimeout = -1;
+		Screen.sleepTimeout = SleepTimeout.NeverSleep;
 #if !UNITY_WEBPLAYER && !UNITY_FLASH && !UNITY_ANDROID
 		Screen.autorotateToPortraitUpsideDown = false;
 		Screen.autorotateToLandscapeRight =
@@ -67,20 +67,20 @@ public abstract partial class LevelControlBase : MonoBehaviour
 		switch (myPlayer.Mode)
 		{
 			case GameMode.Beginner:
-				EventTimescaleMin = 1.0f;
-				EventTimescaleMax = 1.5f;
+				EventTimescaleMin = EventDefaultTimescaleBeginnerMin;
+				EventTimescaleMax = EventDefaultTimescaleBeginnerMax;
 				break;
 			default:
-				EventTimescaleMin = 1.2f;
-				EventTimescaleMax = 1.5f;
+				EventTimescaleMin = EventDefaultTimescaleNormalMin;
+				EventTimescaleMax = EventDefaultTimescaleNormalMax;
 				break;
 			case GameMode.Arcade:
-				EventTimescaleMin = 1.2f;
-				EventTimescaleMax = 3.0f;
+				EventTimescaleMin = EventDefaultTimescaleArcadeMin;
+				EventTimescaleMax = EventDefaultTimescaleArcadeMax;
 				break;
 		}
 		timeBaseScale = EventTimescaleMin;
-		easing = 1.5f;
+		easing = EventEasingStartFactor;
 		myPlayer.RecentLevel = Level;
 		stats = new Statistics(Level, myPlayer.Mode);
 		
@@ -137,7 +137,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 		questItems = new Queue<QuestEntityType>(128);
 		questAnnounced = new Dictionary<int, float>(16);
 		questTimeout = 0;
-		questInterval = 10f;
+		questInterval = QuestStartInterval;
 		questCombo = 0;
 		questLastItem = 0;
 		
@@ -251,7 +251,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 		Shader.WarmupAllShaders();
 		
 		// Initialize Game-State
-		Screen.sleepTimeout = -1;
+		Screen.sleepTimeout = SleepTimeout.NeverSleep;
 		
 		// Initialize Energy Change GUI
 		foreach (var energyChangeDisplay in GuiEnergyChanges)
@@ -341,7 +341,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 			paused = value;
 			GuiMessagePause.gameObject.SetActiveRecursively(paused);
 			if (!paused)
-				Screen.sleepTimeout = -1;
+				Screen.sleepTimeout = SleepTimeout.NeverSleep;
 		}
 	}
 	public virtual void Resume() { Paused = false; }
@@ -353,9 +353,9 @@ public abstract partial class LevelControlBase : MonoBehaviour
 		perfFrames++;
 		if (realtime > perfNext)
 		{
-			fps = perfFrames * 2;
+			fps = perfFrames * PerfUpdatesPerSecond;
 			perfFrames = 0;
-			perfNext = realtime + 0.5f;
+			perfNext = realtime + 1f / PerfUpdatesPerSecond;
 		}
 		
 		// Initial drop-down
@@ -405,8 +405,8 @@ public abstract partial class LevelControlBase : MonoBehaviour
 		
 		// Continous Event Easing
 		easing = (easing > 1) ?
-			Mathf.Clamp(easing-EventEasingFactorRegressionPerSec*LevelDeltaTime, 1, 1.5f) :
-			Mathf.Clamp(easing-EventEasingFactorDegressionPerSec*LevelDeltaTime, 0.1f, 1);
+			Mathf.Clamp(easing-EventEasingFactorRegressionPerSec*LevelDeltaTime, 1, EventEasingStartFactor) :
+			Mathf.Clamp(easing-EventEasingFactorDegressionPerSec*LevelDeltaTime, EventEasingEndFactor, 1);
 		
 		// Game Logic
 		if (CharacterEnergyActivated)
@@ -434,36 +434,36 @@ public abstract partial class LevelControlBase : MonoBehaviour
 		UpdateAnimations();
 		if (stats.LatestAchievements!=Achievements.None)
 		{
-			var count = stats.LatestAchievements;
+			var achieved = stats.LatestAchievements;
 			stats.ResetLatestAchievement();
 			Animate(Character, CharAniAchievement);
-			var a = Achievements.None;
-			if ((count&Achievements.You_Win_The_Game)==Achievements.You_Win_The_Game && player.Mode==GameMode.Beginner) a = Achievements.You_Win_The_Game;
-			else if ((count&Achievements.Winter_Unlocked)==Achievements.Winter_Unlocked) a = Achievements.Winter_Unlocked;
-			else if ((count&Achievements.Medieval_Unlocked)==Achievements.Medieval_Unlocked) a = Achievements.Medieval_Unlocked;
-			else if ((count&Achievements.Seabed_Unlocked)==Achievements.Seabed_Unlocked) a = Achievements.Seabed_Unlocked;
-			else if ((count&Achievements.Midnight_Unlocked)==Achievements.Midnight_Unlocked) a = Achievements.Midnight_Unlocked;
+			var flyInAchievement = Achievements.None;
+			if ((achieved&Achievements.You_Win_The_Game)==Achievements.You_Win_The_Game && player.Mode==GameMode.Beginner) flyInAchievement = Achievements.You_Win_The_Game;
+			else if ((achieved&Achievements.Winter_Unlocked)==Achievements.Winter_Unlocked) flyInAchievement = Achievements.Winter_Unlocked;
+			else if ((achieved&Achievements.Medieval_Unlocked)==Achievements.Medieval_Unlocked) flyInAchievement = Achievements.Medieval_Unlocked;
+			else if ((achieved&Achievements.Seabed_Unlocked)==Achievements.Seabed_Unlocked) flyInAchievement = Achievements.Seabed_Unlocked;
+			else if ((achieved&Achievements.Midnight_Unlocked)==Achievements.Midnight_Unlocked) flyInAchievement = Achievements.Midnight_Unlocked;
 			var flyin = false;
-			if (a!=Achievements.None)
+			if (flyInAchievement!=Achievements.None)
 			{
-				var prefab = Resources.Load("FlyIns/Achievement_"+a) as GameObject;
+				var prefab = Resources.Load("FlyIns/Achievement_"+flyInAchievement) as GameObject;
 				if (prefab)
 				{
 					flyin = true;
-					count -= a;
+					achieved -= flyInAchievement;
 					GameObject flyIn = (GameObject) Instantiate(prefab);
 					flyIn.SetActiveRecursively(true);
-					Destroy(flyIn, 10f);
+					Destroy(flyIn, FlyInTime);
 				}
 			}
 			Achievements unlockedAch;
 			switch (Level)
 			{
-				case global::Level.Sunny: unlockedAch = count&Achievements.Bonus_Sunny_Unlocked; break;
-				case global::Level.Midnight: unlockedAch = count&Achievements.Bonus_Midnight_Unlocked; break;
-				case global::Level.Seabed: unlockedAch = count&Achievements.Bonus_Seabed_Unlocked; break;
-				case global::Level.Medieval: unlockedAch = count&Achievements.Bonus_Medieval_Unlocked; break;
-				case global::Level.Winter: unlockedAch = count&Achievements.Bonus_Winter_Unlocked; break;
+				case global::Level.Sunny: unlockedAch = achieved&Achievements.Bonus_Sunny_Unlocked; break;
+				case global::Level.Midnight: unlockedAch = achieved&Achievements.Bonus_Midnight_Unlocked; break;
+				case global::Level.Seabed: unlockedAch = achieved&Achievements.Bonus_Seabed_Unlocked; break;
+				case global::Level.Medieval: unlockedAch = achieved&Achievements.Bonus_Medieval_Unlocked; break;
+				case global::Level.Winter: unlockedAch = achieved&Achievements.Bonus_Winter_Unlocked; break;
 				default: unlockedAch = Achievements.None; break;
 			}
 			if (unlockedAch!=Achievements.None)
@@ -472,21 +472,21 @@ public abstract partial class LevelControlBase : MonoBehaviour
 				if (prefabBonus)
 				{
 					flyin = true;
-					count -= unlockedAch;
+					achieved -= unlockedAch;
 					GameObject flyIn = (GameObject) Instantiate(prefabBonus);
 					flyIn.SetActiveRecursively(true);
-					Destroy(flyIn, 10f);
+					Destroy(flyIn, FlyInTime);
 				}
 			}
 			if (flyin)
 				PlaySound(SfxMessageFlyin, 1f, 1f);
-			if (count!=Achievements.None)
+			if (achieved!=Achievements.None)
 			{
-				var strs = count.ToString().Replace(" ", string.Empty).Split(",".ToCharArray());
+				var strs = achieved.ToString().Replace(" ", string.Empty).Split(",".ToCharArray());
 				PlaySound(SfxMessageAchievement, 1f, 1f);
 				for (var i=0 ; i<strs.Length ; i++)
 					strs[i] = Localized.Get("Achievement_"+strs[i], strs[i].Replace('_', ' '));
-				PrintScore(Character.position, string.Join("\n", strs), CameraMaxAdjustmentStepDegPerSec, Color.yellow);
+				PrintScore(Character.position, string.Join("\n", strs), 30f, Color.yellow);
 			}
 		}
 	}
@@ -508,7 +508,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 		}
 		UpdateCamera();
 		
-		if (Screen.sleepTimeout != -1)
-			Screen.sleepTimeout = -1;
+		if (Screen.sleepTimeout != SleepTimeout.NeverSleep)
+			Screen.sleepTimeout = SleepTimeout.NeverSleep;
 	}
 }

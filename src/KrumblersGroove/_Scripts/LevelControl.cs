@@ -532,7 +532,7 @@ public abstract partial class LevelControlBase:MonoBehaviour {
 			time *= stats.PointsMultiplicator;
 			timeBaseScale = Mathf.Clamp(timeBaseScale + EventTimescaleIncrementPerGain, EventTimescaleMin, EventTimescaleMax);
 		} else {
-			timeBaseScale = Mathf.Clamp(timeBaseScale - 0.5f, EventTimescaleMin, EventTimescaleMax);
+			timeBaseScale = Mathf.Clamp(timeBaseScale - EventTimescaleDecrementPerLoss, EventTimescaleMin, EventTimescaleMax);
 		}
 		
 		charEnergy =  Mathf.Max(0, charEnergy + time);
@@ -576,7 +576,7 @@ public abstract partial class LevelControlBase:MonoBehaviour {
 		PrintScore(
 			origin? origin.position : Character.position + new Vector3(0, 1.5f, 0),
 			"+" + points.ToString(CultureInfo.InvariantCulture),
-			points * FlyInTime,
+			points * 10,
 			Color.yellow
 		);
 		Sparkle(origin, points, BonusType.Star);		
@@ -601,7 +601,7 @@ public abstract partial class LevelControlBase:MonoBehaviour {
 		PrintScore(
 			origin? origin.position : Character.position + new Vector3(0, 1.5f, 0),
 			"+" + points.ToString(CultureInfo.InvariantCulture),
-			points * FlyInTime,
+			points * 10,
 			Color.yellow
 		);
 		Sparkle(origin, points, BonusType.Star);		
@@ -712,7 +712,7 @@ public abstract partial class LevelControlBase:MonoBehaviour {
 			guiEnergyChange.pixelOffset = new Vector2(spos.x, -(Camera.camera.pixelHeight-spos.y));
 			guiEnergyChange.text = text;
 
-			float randomness = Random.value * BulletTreeShake;
+			float randomness = Random.value * 0.25f;
 			int size = 11 + (int)(Mathf.Clamp01(Mathf.Abs(weight)/20) * 38);
 			Font newFont;
 			if (size > 36) {
@@ -853,7 +853,7 @@ public abstract partial class LevelControlBase:MonoBehaviour {
 		platformOverturned = false;
 		
 		cameraShake = CameraSteadyShake;
-		easing = 1.5f;
+		easing = EventEasingStartFactor;
 		timeBaseScale = EventTimescaleMin;
 		stats.SetImmune(5f);
 

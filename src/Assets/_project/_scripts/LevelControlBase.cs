@@ -30,7 +30,7 @@ public abstract partial class LevelControlBase : MonoBehaviour {
 			case BonusState.Collectable:
 				if (BonusFallToPlatform) {
 					if (rainTime > LevelTime) {
-						bonus.localPosition += bonus.localPosition.normalized * (1.6f * LevelDeltaTime);
+						bonus.localPosition += bonus.localPosition.normalized * (RainSlidePerSec * LevelDeltaTime);
 					}
 					if (!ApplyPlatformPhysics(bonus, 0.0f, false, true)) {
 						RegisterDisposal(bonus, 3.0f);
@@ -43,7 +43,7 @@ public abstract partial class LevelControlBase : MonoBehaviour {
 					float iconScale0;
 					switch (qualityLevel) {
 					default:
-						iconScale0 = Mathf.Clamp((1.0f - (Mathf.Round((float)timeRatio0 * 4.0f) / 4.0f)), 0.1f, 1.0f);
+						iconScale0 = Mathf.Clamp((1.0f - (Mathf.Round(timeRatio0 * 4.0f) / 4.0f)), 0.1f, 1.0f);
 						break;
 					case 0: // medium
 						iconScale0 = 1.0f;
@@ -57,7 +57,7 @@ public abstract partial class LevelControlBase : MonoBehaviour {
 						bonus.localScale = iconScale0Vec;
 					}
 					Vector3 dir0 = Character.localPosition - bonus.localPosition;
-					if ((dir0.magnitude < 0.75f) && (GetForce(bonus) == null) && BonusCollectable) { // collect
+					if ((dir0.magnitude < CharacterCollectDistance) && (GetForce(bonus) == null) && BonusCollectable) { // collect
 						heartStates[i] = BonusState.Collected;
 						GainEnergy(CharacterEnergyHeart * Mathf.Max(0.0f, 1.0f - timeRatio0), bonus);
 					}
@@ -66,7 +66,7 @@ public abstract partial class LevelControlBase : MonoBehaviour {
 			case BonusState.Collected:
 				Camera cam0 = Camera.camera;
 				Vector3 screenPos0 = cam0.ScreenToWorldPoint(new Vector3(0, cam0.pixelHeight, 10));	// location of the dust cloud
-				bonus.position = Vector3.MoveTowards(bonus.position, screenPos0, 10.0f * LevelDeltaTime);
+				bonus.position = Vector3.MoveTowards(bonus.position, screenPos0, BonusScreenMovePerSec * LevelDeltaTime);
 				if (ClockDust) {
 					DisableEntity(bonus);
 				} else {
@@ -113,7 +113,7 @@ public abstract partial class LevelControlBase : MonoBehaviour {
 				} else { // fly away (fall)
 					if (!charDead) {
 						Vector3 dir0 = Character.localPosition - bonus.localPosition;
-						if ((dir0.magnitude < 0.75f) && BonusCollectable) { // collect
+						if ((dir0.magnitude < CharacterCollectDistance) && BonusCollectable) { // collect
 							heartStates[i] = BonusState.Collected;
 							GainEnergy(CharacterEnergyHeart * 0.5f, bonus);
 						}
@@ -168,7 +168,7 @@ public abstract partial class LevelControlBase : MonoBehaviour {
 			case BonusState.Collectable:
 				if (BonusFallToPlatform) {
 					if (rainTime > LevelTime) {
-						bonus.localPosition += bonus.localPosition.normalized * (1.6f * LevelDeltaTime);
+						bonus.localPosition += bonus.localPosition.normalized * (RainSlidePerSec * LevelDeltaTime);
 					}
 					if (!ApplyPlatformPhysics(bonus, 0.0f, false, true)) {
 						RegisterDisposal(bonus, 3.0f);
@@ -176,7 +176,7 @@ public abstract partial class LevelControlBase : MonoBehaviour {
 				}
 				if (!charDead) {
 					Vector3 dir0 = Character.localPosition - bonus.localPosition;
-					if ((dir0.magnitude < 0.75f) && (GetForce(bonus) == null) && BonusCollectable) { // collect
+					if ((dir0.magnitude < CharacterCollectDistance) && (GetForce(bonus) == null) && BonusCollectable) { // collect
 						presentStates[i] = BonusState.Collected;
 						OpenPresent(bonus);
 					}
@@ -207,7 +207,7 @@ public abstract partial class LevelControlBase : MonoBehaviour {
 			case BonusState.Stolen:
 				Camera cam0 = Camera.camera;
 				Vector3 screenPos0 = cam0.ScreenToWorldPoint(new Vector3(cam0.pixelWidth / 2.0f, cam0.pixelHeight, 10));	// top center of the screen
-				bonus.position = Vector3.MoveTowards(bonus.position, screenPos0, 10.0f * LevelDeltaTime);
+				bonus.position = Vector3.MoveTowards(bonus.position, screenPos0, BonusScreenMovePerSec * LevelDeltaTime);
 				RegisterDisposal(bonus, 2.0f);
 				break;
 			case BonusState.Spawning: // NOTE: default == BonusState.Spawning
@@ -265,7 +265,7 @@ public abstract partial class LevelControlBase : MonoBehaviour {
 					float iconScale0;
 					switch (qualityLevel) {
 					default:
-						iconScale0 = Mathf.Clamp((1.0f - (Mathf.Round((float)timeRatio0 * 4.0f) / 4.0f)), 0.1f, 1.0f);
+						iconScale0 = Mathf.Clamp((1.0f - (Mathf.Round(timeRatio0 * 4.0f) / 4.0f)), 0.1f, 1.0f);
 						break;
 					case 0: // medium
 						iconScale0 = 1.0f;
@@ -280,7 +280,7 @@ public abstract partial class LevelControlBase : MonoBehaviour {
 					}
 					if (!charDead) {
 						Vector3 dir0 = Character.localPosition - bonus.localPosition;
-						if ((dir0.magnitude < 0.75f) && (GetForce(bonus) == null) && BonusCollectable) { // collect
+						if ((dir0.magnitude < CharacterCollectDistance) && (GetForce(bonus) == null) && BonusCollectable) { // collect
 							essentialStates[i] = BonusState.Collected;
 							charEssentials += CharacterEssentialSupplyPerItem * Mathf.Max(0.0f, 1.0f - timeRatio0);
 						}
@@ -290,7 +290,7 @@ public abstract partial class LevelControlBase : MonoBehaviour {
 			case BonusState.Collected:
 				Camera cam0 = Camera.camera;
 				Vector3 screenPos0 = cam0.ScreenToWorldPoint(new Vector3(cam0.pixelWidth, cam0.pixelHeight, 10));	// location of the dust cloud
-				bonus.position = Vector3.MoveTowards(bonus.position, screenPos0, 10.0f * LevelDeltaTime);
+				bonus.position = Vector3.MoveTowards(bonus.position, screenPos0, BonusScreenMovePerSec * LevelDeltaTime);
 				RegisterDisposal(bonus, 2.0f);
 				break;
 			case BonusState.Stolen:

@@ -912,7 +912,7 @@ public abstract partial class LevelControlBase
         do
         {
             pos = GetRandomPlatformPosition(unitRadiusFrom, unitRadiusTo, 0.0f);
-        } while (GetPlatformObjectAt(pos, 3.0f, ActiveEntities, false, null) && attempts++ < FlyInTime);
+        } while (GetPlatformObjectAt(pos, 3.0f, ActiveEntities, false, null) && attempts++ < 10);
 
         return pos + new Vector3(0, UnityEngine.Random.Range(SpawnHeightFrom, SpawnHeightTo) * EntityDropHeight, 0);
     }

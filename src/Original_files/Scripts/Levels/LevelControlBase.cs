@@ -17,10 +17,10 @@ public abstract partial class LevelControlBase : MonoBehaviour
 				if (charLoaded || (WeaponIsHeavy && IsEntityEnabled(Weapon)))
 					motion *= 0.5f;
 				if (CharacterEssentialsAsMotionSpeed)
-					motion *= Mathf.Max(BulletTreeShake, charEssentials);
+					motion *= Mathf.Max(0.25f, charEssentials);
 				Character.localPosition += motion;
 
-				float charTilt = movedSpeed / (1.6f * LevelDeltaTime) /* theoretical max speed */;
+				float charTilt = movedSpeed / (CharacterMoveSpeedPerSec * LevelDeltaTime) /* theoretical max speed */;
 				stats.AnnounceTravel(movedSpeed);
 
 				// orient character
@@ -45,7 +45,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 							Animate(Character, CharAniWalk, charTilt);
 			}
 			else
-				Animate(Character, Random.Range(1, FlyInTime) == 1 ? CharAniIdle2 : CharAniIdle1);
+				Animate(Character, Random.Range(1, 10) == 1 ? CharAniIdle2 : CharAniIdle1);
 		}
 		else
 			if (charDazeTime > LevelTime)
@@ -98,7 +98,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 										UpdateCharacter_HandleKickHit(
 											hit,
 											weaponDir,
-											strengthMultiplier * 20.0f * WeaponHitStrengthMultiplier * hitStrength,
+											strengthMultiplier * EntityBaseKickStrength * WeaponHitStrengthMultiplier * hitStrength,
 											0.0f);
 									}
 								}
@@ -117,7 +117,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 
 								while (charComboStep < comboDef.PrematureOuts.Length
 								&& comboDef.PrematureOuts[charComboStep].Key - time < 0.1f) {
-									if (timeFromReset > BulletTreeShake) {
+									if (timeFromReset > 0.25f) {
 										EndEntityEvent(Character, EventCode.ActionKick);
 										UpdateCharacter_EndKick(!PrintIndividualHitScores);
 										break;
@@ -128,7 +128,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 							}
 						} else {
 							foreach (Transform hit in UpdateCharacter_CheckKickHit(Character, CharacterFootKickRange)) {
-								UpdateCharacter_HandleKickHit(hit, hit.position - Character.position, 20.0f * WeaponHitStrengthMultiplier, 0.0f);
+								UpdateCharacter_HandleKickHit(hit, hit.position - Character.position, EntityBaseKickStrength * WeaponHitStrengthMultiplier, 0.0f);
 								charLastHit = hit;
 								charLastHitStrengthNormalized = 1.0f;
 							}
@@ -248,7 +248,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 		if (lastHitTimes.ContainsKey(hitId) && LevelTime - lastHitTimes[hitId] < 0.1f)
 			return;
 
-		float strengthNormalized = Mathf.Abs(strength) / (20.0f * WeaponHitStrengthMultiplier);
+		float strengthNormalized = Mathf.Abs(strength) / (EntityBaseKickStrength * WeaponHitStrengthMultiplier);
 		charLastHitStrengthNormalized = strengthNormalized;
 		charBestHit = Mathf.Max(charBestHit, strengthNormalized);
 		hitDir.Normalize();
@@ -302,7 +302,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 				if (charBestHit >= 1.0f)
 					PrintScore(Character.position, Localized.Get(ResItem.Hit100), 10.0f, Color.white);
 				else
-					if (charBestHit > PlatformInertia)
+					if (charBestHit > 0.9f)
 						PrintScore(Character.position, Localized.Get(ResItem.Hit90), 9.0f, Color.white);
 					else
 						if (charBestHit > 0.8f)
@@ -385,7 +385,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 			Transform entityMotion = entity.GetChild(0);
 			switch (type) {
 				case BonusType.Clock:
-					entityMotion.Rotate(Vector3.right * LevelDeltaTime * PlatformOverturnedTiltDeg);
+					entityMotion.Rotate(Vector3.right * LevelDeltaTime * 80f);
 					entityMotion.localPosition = new Vector3(entityMotion.localPosition.x, 0.5f + GetPlatformSurface(entityMotion.localPosition) + Mathf.Sin(LevelTime * 0.5f) * 0.125f, entityMotion.localPosition.z);
 					break;
 				case BonusType.Heart:
@@ -393,7 +393,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 					entityMotion.localPosition = new Vector3(entityMotion.localPosition.x, 1.0f + GetPlatformSurface(entityMotion.localPosition) + Mathf.Sin(LevelTime * 0.5f) * 0.125f, entityMotion.localPosition.z);
 					break;
 				default:
-					entityMotion.Rotate(Vector3.up * LevelDeltaTime * PlatformOverturnedTiltDeg);
+					entityMotion.Rotate(Vector3.up * LevelDeltaTime * 80f);
 					entityMotion.localPosition = new Vector3(entityMotion.localPosition.x, 0.5f + GetPlatformSurface(entityMotion.localPosition) + Mathf.Sin(LevelTime * 5.0f) * 0.125f, entityMotion.localPosition.z);
 					break;
 			}
@@ -428,7 +428,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 					if (BonusFallToPlatform) {
 						// move star down
 						if (rain)
-							star.localPosition += star.localPosition.normalized * (1.6f * LevelDeltaTime); // move away from center
+							star.localPosition += star.localPosition.normalized * (RainSlidePerSec * LevelDeltaTime); // move away from center
 						if (!ApplyPlatformPhysics(star, 0.0f, false, true))
 							RegisterDisposal(star, 3.0f);
 					}
@@ -463,7 +463,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 
 							// collect star
 							Vector3 diff = Character.localPosition - star.localPosition;
-							if (diff.magnitude < 0.75f && GetForce(star) == null) {
+							if (diff.magnitude < CharacterCollectDistance && GetForce(star) == null) {
 								starStates[i] = BonusState.Collected;
 								GainPoint(star);
 							}
@@ -475,7 +475,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 				case BonusState.Collected: {
 					Camera cam = Camera.camera;
 					Vector3 dest = cam.ScreenToWorldPoint(new Vector3(0.0f, cam.pixelHeight, 10.0f));
-					star.position = Vector3.MoveTowards(star.position, dest, 10.0f * LevelDeltaTime);
+					star.position = Vector3.MoveTowards(star.position, dest, BonusScreenMovePerSec * LevelDeltaTime);
 
 					if (StarDust)
 						DisableEntity(star);
@@ -524,7 +524,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 					} else {
 						// collect star
 						Vector3 diff = Character.localPosition - star.localPosition;
-						if (!charDead && diff.magnitude < 0.75f && BonusCollectable) {
+						if (!charDead && diff.magnitude < CharacterCollectDistance && BonusCollectable) {
 							starStates[i] = BonusState.Collected;
 							GainPoint(star);
 						}
@@ -585,7 +585,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 					if (BonusFallToPlatform) {
 						// move clock down
 						if (rain)
-							clock.localPosition += clock.localPosition.normalized * (1.6f * LevelDeltaTime); // move away from center
+							clock.localPosition += clock.localPosition.normalized * (RainSlidePerSec * LevelDeltaTime); // move away from center
 						if (!ApplyPlatformPhysics(clock, 0.0f, false, true))
 							RegisterDisposal(clock, 3.0f);
 					}
@@ -620,7 +620,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 
 							// collect clock
 							Vector3 diff = Character.localPosition - clock.localPosition;
-							if (diff.magnitude < 0.75f && GetForce(clock) == null) {
+							if (diff.magnitude < CharacterCollectDistance && GetForce(clock) == null) {
 								clockStates[i] = BonusState.Collected;
 								GainEnergy(CharacterEnergyClock * Mathf.Max(0.0f, 1.0f - time), clock);
 							}
@@ -632,7 +632,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 				case BonusState.Collected: {
 					Camera cam = Camera.camera;
 					Vector3 dest = cam.ScreenToWorldPoint(new Vector3(0.0f, cam.pixelHeight, 10.0f));
-					clock.position = Vector3.MoveTowards(clock.position, dest, 10.0f * LevelDeltaTime);
+					clock.position = Vector3.MoveTowards(clock.position, dest, BonusScreenMovePerSec * LevelDeltaTime);
 
 					if (ClockDust)
 						DisableEntity(clock);
@@ -681,7 +681,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 					} else {
 						// collect clock
 						Vector3 diff = Character.localPosition - clock.localPosition;
-						if (!charDead && diff.magnitude < 0.75f && BonusCollectable) {
+						if (!charDead && diff.magnitude < CharacterCollectDistance && BonusCollectable) {
 							clockStates[i] = BonusState.Collected;
 							GainEnergy(CharacterEnergyClock * 0.5f, clock);
 						}

@@ -136,7 +136,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 							{
 								targetPos = availTargets[Random.Range(0, availTargets.Count)].localPosition;
 							}
-							while (System.Array.IndexOf(otherThievesTargets, targetPos) != -1 && (++tries < FlyInTime));
+							while (System.Array.IndexOf(otherThievesTargets, targetPos) != -1 && (++tries < 10));
 						}
 						else
 						{
@@ -169,7 +169,7 @@ public abstract partial class LevelControlBase : MonoBehaviour
 
 					// push bullets with every 'step'
 					if (mass > 0 && runAni)
-						AnnouncePlatformMass(thief.localPosition, Mathf.Sin(LevelTime * 10.0f) * mass * BulletTreeShake);
+						AnnouncePlatformMass(thief.localPosition, Mathf.Sin(LevelTime * 10.0f) * mass * 0.25f);
 				}
 				else
 				{
