@@ -157,19 +157,19 @@ public sealed class SunnyLevelControl : LevelControlBase
             else
             {
                 float distToChar = (Character.localPosition - e.localPosition).magnitude;
-                if (distToChar < SpawnRadiusWhiteSheepFrom + 1)
+                if (distToChar < 1.5f)
                 {
-                    switch (CheckEntityEvent(e, EventCode.ActionKick, TimedEventFlags.SyncOnStart | TimedEventFlags.WaitUntilDone, 1.0f, 0.2f, SpawnRadiusBlackSheepTo))
+                    switch (CheckEntityEvent(e, EventCode.ActionKick, TimedEventFlags.SyncOnStart | TimedEventFlags.WaitUntilDone, 1.0f, 0.2f, 0.6f))
                     {
                     case TimedEventState.Started:
                         Animate(e, SheepAniKick);
                         break;
                     case TimedEventState.InProgress:
-                        if (distToChar < SpawnRadiusWhiteSheepFrom)
+                        if (distToChar < 0.5f)
                         {
                             EndEntityEventInterval(e, EventCode.ActionKick);
                             Vector3 toChar = Character.localPosition - e.localPosition;
-                            toChar.y = SpawnRadiusBlackSheepFrom;
+                            toChar.y = 0.3f;
                             KickCharacter(toChar.normalized * 200 / 30, 0, true, e);
                             SetCharacterDazed(1.5f);
                         }
@@ -179,9 +179,7 @@ public sealed class SunnyLevelControl : LevelControlBase
             }
             
             // Sheeps has fill states, they will expand forever over the rim and when going over it, cause the level to overturn.
-            ref float fill = ref whiteSheepFillStates[i];
-            float targetState = fill + (charDead ? 0 : (UnityEngine.Random.value * WhiteSheepMaxGainPerSec * LevelDeltaTime));
-            float theFillState = fill = targetState;
+            float theFillState = whiteSheepFillStates[i] += (charDead ? 0 : (UnityEngine.Random.value * WhiteSheepMaxGainPerSec * LevelDeltaTime));
 
             MarkIfQuestItem(e, 1.5f);
             MarkWithShadow(ShadowPriority.Shadow_TertiaryItem, e.localPosition, true, 1.5f);

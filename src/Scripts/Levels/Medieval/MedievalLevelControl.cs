@@ -1015,7 +1015,7 @@ public sealed class MedievalLevelControl : LevelControlBase
             if (CheckRandomEvent(EventCode.ActionSpecial1, RageOccurence))
             {
                 float t = LevelTime + 10.0f;
-                while (LevelTime < t && !charDead && !StandardBehaviour_MoveTowards(KnightDefensive, Character.localPosition, ref velocity, ArcherFireSpeedInSec * 0.375f, true, true, false))
+                while (LevelTime < t && !charDead && !StandardBehaviour_MoveTowards(KnightDefensive, Character.localPosition, ref velocity, 3.0f, true, true, false))
                 {
                     Animate(KnightDefensive, KnightDefensiveAniAttack);
                     yield return null;
@@ -1093,7 +1093,7 @@ public sealed class MedievalLevelControl : LevelControlBase
                 {
                     // - STRIKE!
                     float t = LevelTime + 10.0f;
-                    while (LevelTime < t && !StandardBehaviour_MoveTowards(KnightOffensive, Character.localPosition, ref velocity, ArcherFireSpeedInSec * 0.625f, true, true, false))
+                    while (LevelTime < t && !StandardBehaviour_MoveTowards(KnightOffensive, Character.localPosition, ref velocity, 5.0f, true, true, false))
                     {
                         Animate(KnightOffensive, KnightOffensiveAniAttack);
                         yield return null;
@@ -1106,7 +1106,7 @@ public sealed class MedievalLevelControl : LevelControlBase
     }
     IEnumerator UpdateKnightHunter_Move_Coroutine()
     {
-        float ChargeSpeed = 1.6f * CharacterSpeedFactor * 2.0f;
+        float ChargeSpeed = CharacterMoveSpeedPerSec * CharacterSpeedFactor * 2.0f;
         float ChargeTime = HunterGiveUpTime;
 
         while (true)
@@ -1382,7 +1382,7 @@ public sealed class MedievalLevelControl : LevelControlBase
     {
         knightDefensiveLastAttack = LevelTime;
 
-        float CatchUpSpeedPerSec = 1.6f * CharacterSpeedFactor;
+        float CatchUpSpeedPerSec = CharacterMoveSpeedPerSec * CharacterSpeedFactor;
 
         float t = LevelTime + 1.0f;
         bool hit = false;
@@ -1416,7 +1416,7 @@ public sealed class MedievalLevelControl : LevelControlBase
     {
         knightOffensiveLastAttack = LevelTime;
 
-        float CatchUpSpeedPerSec = 1.6f * CharacterSpeedFactor;
+        float CatchUpSpeedPerSec = CharacterMoveSpeedPerSec * CharacterSpeedFactor;
 
         float t;
         AnimationDefinition ani;
@@ -1453,7 +1453,7 @@ public sealed class MedievalLevelControl : LevelControlBase
             weaponHitPos1 = KnightOffensiveWeaponHitPoint1.position;
             weaponHitPos2 = KnightOffensiveWeaponHitPoint2.position;
 
-            if (LevelTime - lastHit > BulletTreeShake)
+            if (LevelTime - lastHit > 0.25f)
             {
                 if ((charHitPos - weaponHitPos1).magnitude < 0.75f)
                 {
@@ -1561,7 +1561,7 @@ public sealed class MedievalLevelControl : LevelControlBase
                 float BaseStoneMaxDelta = 1.0f;
                 float BaseStoneThrowStretch = 1.0f;
                 Vector3 tgtPos = stoneTargets[i] - stoneOrigins[i];
-                float stoneDeltaDist = Mathf.Clamp(BaseStoneMinDelta, BaseStoneMaxDelta, BaseStoneThrowStretch - tgtPos.magnitude / PlatformSurfaceRadius) * BulletTreeShake * (thrown ? 2.0f : 1.0f);
+                float stoneDeltaDist = Mathf.Clamp(BaseStoneMinDelta, BaseStoneMaxDelta, BaseStoneThrowStretch - tgtPos.magnitude / PlatformSurfaceRadius) * 0.25f * (thrown ? 2.0f : 1.0f);
                 stoneLerps[i] = Mathf.Clamp01(stoneDelta + stoneDeltaDist * LevelDeltaTime);
                 stone.localPosition = Vector3.Lerp(stoneOrigins[i], stoneTargets[i], stoneDelta) + new Vector3(0, Mathf.Sin(stoneDelta * Mathf.PI) * 2.0f, 0.0f);
 

@@ -238,11 +238,11 @@ public sealed class MidnightLevelControl : LevelControlBase
       if (reaping)
       {
         clamp = true; // can't go off reaping platform
-        Vector3 charPos2 = Character.localPosition;
-        charPos2.y = 0;
-        if (charPos2.magnitude >= PlatformSurfaceRadius)
+        Vector3 charPos = Character.localPosition;
+        charPos.y = 0;
+        if (charPos.magnitude >= PlatformSurfaceRadius)
         {
-          ApplyForce(Character, -charPos2.normalized * 20f * .5f, 0f);
+          ApplyForce(Character, -charPos.normalized * 20f * .5f, 0f);
           PrintScore(Tree.position, Localized.Get(ResItem.NoEscapeFromReaper), 20f, Color.red);
         }
       }
@@ -284,10 +284,10 @@ public sealed class MidnightLevelControl : LevelControlBase
 
   void UpdateZombies()
   {
-    int num = Zombies.Length;
+    int n = Zombies.Length;
     int i, end, step;
-    if (Random.value > 0.5f) { i = 0; end = num; step = +1; }
-    else { i = num - 1; end = -1; step = -1; } // randomly switch order in which slow zombies are spawned
+    if (Random.value > 0.5f) { i = 0; end = n; step = +1; }
+    else { i = n - 1; end = -1; step = -1; } // randomly switch order in which slow zombies are spawned
 
     // spawning new zombies
     int zombiesAlive = 0;
@@ -471,7 +471,7 @@ public sealed class MidnightLevelControl : LevelControlBase
 
         Vector3 target = Witch.localPosition + Random.insideUnitSphere * WalkDistance;
         target.y = 0;
-        target = Vector3.ClampMagnitude(target, PlatformSurfaceRadius * PlatformInertia);
+        target = Vector3.ClampMagnitude(target, PlatformSurfaceRadius * 0.9f);
 
         t = LevelTime + 5f;
         while (LevelTime < t && !StandardBehaviour_MoveTowards(Witch, target, 1.6f, true, true, false))
@@ -575,7 +575,7 @@ public sealed class MidnightLevelControl : LevelControlBase
           if (CheckRandomEvent(EventCode.SpawnMaggot, WitchKettleSpitPauseMin, WitchKettleSpitPauseMax, QuestEntityType.Maggot, Maggots))
           {
             Animate(WitchKettle, WitchKettleAniSpit);
-            for (int i = 0, num = Maggots.Length; i < num; i++)
+            for (int i = 0, n = Maggots.Length; i < n; i++)
             {
               Transform maggot = Maggots[i];
               if (!IsEntityEnabled(maggot))
@@ -612,7 +612,7 @@ public sealed class MidnightLevelControl : LevelControlBase
       DisableEntity(Witch);
       witchPorting = false;
 
-      t = LevelTime + SpawnRadiusWitchFrom;
+      t = LevelTime + .3f;
       while (LevelTime < t)
         yield return null;
     }
@@ -660,7 +660,7 @@ public sealed class MidnightLevelControl : LevelControlBase
         }
         else
         {
-          maggot.localPosition += maggot.forward * (SpawnRadiusWitchTo * LevelDeltaTime);
+          maggot.localPosition += maggot.forward * (.8f * LevelDeltaTime);
           Animate(maggot, MaggotAniWalk);
         }
       }
@@ -794,7 +794,7 @@ public sealed class MidnightLevelControl : LevelControlBase
             continue;
           if (!Zombies.Contains(entity) && !Thieves.Contains(entity))
           {
-            EntityForce force = ApplyForce(entity, (entity.position - Reaper.position).normalized * 20f, SpawnRadiusWitchFrom);
+            EntityForce force = ApplyForce(entity, (entity.position - Reaper.position).normalized * 20f, .3f);
             if (force != null)
               if (entity == Character) // only kill if player otherwise the witch could revive herself
               {
@@ -845,7 +845,7 @@ public sealed class MidnightLevelControl : LevelControlBase
   Vector3[] thiefSpeeds, thiefTargets;
   void UpdateThieves()
   {
-    for (int i = 0, num = Thieves.Length; i < num; i++)
+    for (int i = 0, n = Thieves.Length; i < n; i++)
     {
       bool thiefJustSpawned = false;
 

@@ -215,7 +215,7 @@ public sealed class SeabedLevelControl : LevelControlBase
 		CharacterEssentialsActivated = true;
 		CharacterEssentialsDiesWithout = true;
 		CharacterEssentialsRenewedAtRevival = false;
-		CharacterEssentialLossPerSecond = EventTimescaleIncrementPerGain;
+		CharacterEssentialLossPerSecond = 1f / 60f;
 		CharacterEssentialSupplyPerItem = 1f;
 		CharacterFallTimeout = 0f;
 		CharacterMass = 0f;
@@ -418,7 +418,7 @@ public sealed class SeabedLevelControl : LevelControlBase
 	{
 		// tightness makes swarm coherent
 		bool attracted = InLanternMode;
-		float t = LevelTime * BulletTreeShake;
+		float t = LevelTime * 0.25f;
 		swarmTightness = Mathf.MoveTowards(swarmTightness, UnityEngine.Random.value, LevelDeltaTime);
 		float strength = attracted ? 1f : (0.3f + swarmTightness * 2f);
 		float innerWiggle = 1f * strength;
@@ -757,7 +757,7 @@ public sealed class SeabedLevelControl : LevelControlBase
 							Animate(seaHorse, SeaHorseAniBubble);
 
 							// spawn bubbles
-							((Component)SeaHorseBubbles).transform.position = seaHorse.position + seaHorse.TransformDirection(SeahorseBubbleOffset.normalized) * SeahorseBubbleOffset.magnitude;
+							SeaHorseBubbles.transform.position = seaHorse.position + seaHorse.TransformDirection(SeahorseBubbleOffset.normalized) * SeahorseBubbleOffset.magnitude;
 							SeaHorseBubbles.emit = true;
 						}
 
@@ -1368,8 +1368,8 @@ public sealed class SeabedLevelControl : LevelControlBase
 	{
 		float subjectHeight = Mathf.Clamp(localPos.y / whirlHeight, 0.001f, 1f);
 		float whirlRadius = (Mathf.Abs(Mathf.Pow(subjectHeight, 81f)) + Mathf.Abs(subjectHeight * subjectHeight * subjectHeight * subjectHeight * subjectHeight) + Mathf.Abs(subjectHeight * subjectHeight * subjectHeight)) * (1f / 3f);
-		float appliedWhirlRadius = WhirlUpperRange * Mathf.Max(BulletTreeShake, whirlHeight / WhirlMaxHeight);
-		float whirlBaseRadius = BulletTreeShake; // cut off lens at base, where there's no whirl
+		float appliedWhirlRadius = WhirlUpperRange * Mathf.Max(0.25f, whirlHeight / WhirlMaxHeight);
+		float whirlBaseRadius = 0.25f; // cut off lens at base, where there's no whirl
 		float u = localPos.x / (appliedWhirlRadius * PlatformSurfaceRadius), v = localPos.z / (appliedWhirlRadius * PlatformSurfaceRadius);
 		if (u == 0f) u = (UnityEngine.Random.value - 0.5f) * 0.001f;
 		if (v == 0f) v = (UnityEngine.Random.value - 0.5f) * 0.001f;
@@ -1379,7 +1379,7 @@ public sealed class SeabedLevelControl : LevelControlBase
 			float x = (1f - (Mathf.Abs(u) - whirlBaseRadius) / (1f - whirlBaseRadius)) * Mathf.Sign(u);
 			float z = (1f - (Mathf.Abs(v) - whirlBaseRadius) / (1f - whirlBaseRadius)) * Mathf.Sign(v);
 			float y = 1f - whirlRadius;
-			return new Vector3(x * whirlRadius * (WhirlLateralStrengthPerSec * EntityFallPerSec), y * (5f * EntityFallPerSec), z * whirlRadius * (WhirlLateralStrengthPerSec * EntityFallPerSec)) * LevelDeltaTime;
+			return new Vector3(x * whirlRadius * (WhirlLateralStrengthPerSec * EntityFallPerSec), y * (WhirlVerticalStrengthPerSec * EntityFallPerSec), z * whirlRadius * (WhirlLateralStrengthPerSec * EntityFallPerSec)) * LevelDeltaTime;
 		}
 		else
 		{
