@@ -163,7 +163,7 @@ public sealed class SeabedBonusLevelControl : BonusLevelControlBase
         this.CameraExtraDistance = 5;
         this.CameraLookAtOffset = Vector3.zero;
         this.CameraRotationOffsetRad = PI;
-        this.CameraSteadyShake = BulletTreeShake;
+        this.CameraSteadyShake = 0.25f;
 
         this.EntityFallPerSec = 5;
 

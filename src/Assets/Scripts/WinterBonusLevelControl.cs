@@ -108,11 +108,11 @@ public sealed class WinterBonusLevelControl : BonusLevelControlBase
 	// custom stats
 	void UpdateCustomStats() {
 		stats.AnnounceCustom("escapeMaxSpeed", maxSpeed, Statistics.MergeFunction.Max, string.Empty, Localized.Get(ResItem.StatsMaxSpeed));
-		stats.AnnounceCustom("escapeFlagsInc", (float)cntFlagInc, Statistics.MergeFunction.Max, string.Empty, Localized.Get(ResItem.StatsCollectedIncFlags));
-		stats.AnnounceCustom("escapeFlagsDec", (float)cntFlagDec, Statistics.MergeFunction.Max, string.Empty, Localized.Get(ResItem.StatsCollectedDecFlags));
-		stats.AnnounceCustom("escapeFlagsFull", (float)cntFlagFull, Statistics.MergeFunction.Max, string.Empty, Localized.Get(ResItem.StatsCollectedFullFlags));
-		stats.AnnounceCustom("escapePigs", (float)cntPigs, Statistics.MergeFunction.Max, string.Empty, Localized.Get(ResItem.StatsPigs));
-		stats.AnnounceCustom("escapeBlocks", (float)cntBlocks, Statistics.MergeFunction.Max, string.Empty, Localized.Get(ResItem.StatsIceBlocks));
+		stats.AnnounceCustom("escapeFlagsInc", cntFlagInc, Statistics.MergeFunction.Max, string.Empty, Localized.Get(ResItem.StatsCollectedIncFlags));
+		stats.AnnounceCustom("escapeFlagsDec", cntFlagDec, Statistics.MergeFunction.Max, string.Empty, Localized.Get(ResItem.StatsCollectedDecFlags));
+		stats.AnnounceCustom("escapeFlagsFull", cntFlagFull, Statistics.MergeFunction.Max, string.Empty, Localized.Get(ResItem.StatsCollectedFullFlags));
+		stats.AnnounceCustom("escapePigs", cntPigs, Statistics.MergeFunction.Max, string.Empty, Localized.Get(ResItem.StatsPigs));
+		stats.AnnounceCustom("escapeBlocks", cntBlocks, Statistics.MergeFunction.Max, string.Empty, Localized.Get(ResItem.StatsIceBlocks));
 	}
 
 	// impose level constraints

@@ -432,7 +432,7 @@ public sealed class MedievalBonusLevelControl : BonusLevelControlBase
 							}
 
 						stoneField = Stones[i];
-						ballPosAdjusted = target + new Vector3(0, 0, PlatformInertia);
+						ballPosAdjusted = target + new Vector3(0, 0, 0.9f);
 						stoneNo = i;
 						}
 					}
@@ -549,8 +549,7 @@ public sealed class MedievalBonusLevelControl : BonusLevelControlBase
 
 				tStone.parent = Platform;
 				
-				Transform tStone1 = tStone;
-				stoneOrigins[i] = tStone1.localPosition =
+				stoneOrigins[i] = tStone.localPosition =
 					(newPos + new Vector3(PlatformSurfaceRadius * 2, EntityDropHeight, PlatformSurfaceRadius * (opponentsTurn ? 1 : -1)));
 				
 				tStone.localRotation = Quaternion.identity;

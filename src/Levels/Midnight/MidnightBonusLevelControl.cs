@@ -326,7 +326,7 @@ public sealed class MidnightBonusLevelControl : BonusLevelControlBase {
 	#region Statistics
 	
 	private void UpdateCustomStats() {
-		stats.AnnounceCustom("memoryConsecutive", (float)memoryConsecutive, Statistics.MergeFunction.Max, string.Empty, Localized.Get(ResItem.StatsMemoryConsecutive));
+		stats.AnnounceCustom("memoryConsecutive", memoryConsecutive, Statistics.MergeFunction.Max, string.Empty, Localized.Get(ResItem.StatsMemoryConsecutive));
 	}
 
 	#endregion // Statistics
@@ -443,7 +443,7 @@ public sealed class MidnightBonusLevelControl : BonusLevelControlBase {
 						}
 						
 						string[] sentenses = new string[] { Localized.Get(ResItem.MemoryCorrect1), Localized.Get(ResItem.MemoryCorrect2), Localized.Get(ResItem.MemoryCorrect3), Localized.Get(ResItem.MemoryCorrect4) };
-						PrintScore(Camera.camera.ScreenToWorldPoint(new Vector3(Screen.width / 2f - 32f, Screen.height / 2f, PlatformSurfaceRadius)), sentenses[UnityEngine.Random.Range(0, 4)] +"\n"+ (remainingInSeries == 0 ? CountRemaining() > 0 ? ((string[])new string[] { Localized.Get(ResItem.MemorySelect1), Localized.Get(ResItem.MemorySelect2), Localized.Get(ResItem.MemorySelect3), Localized.Get(ResItem.MemorySelect4) })[UnityEngine.Random.Range(0, 4)] : Localized.Get(ResItem.MemoryFinished) : remainingInSeries == 1 ? CountActiveSeries() == 2 ? Localized.Get(ResItem.MemorySelectNextOne) : Localized.Get(ResItem.MemorySelectLastOne) : Localized.Get(ResItem.MemorySelectNextOnes)+" (" + remainingInSeries +")"), 20f, Color.green);
+						PrintScore(Camera.camera.ScreenToWorldPoint(new Vector3(Screen.width / 2f - 32f, Screen.height / 2f, PlatformSurfaceRadius)), sentenses[UnityEngine.Random.Range(0, 4)] +"\n"+ (remainingInSeries == 0 ? CountRemaining() > 0 ? (new string[] { Localized.Get(ResItem.MemorySelect1), Localized.Get(ResItem.MemorySelect2), Localized.Get(ResItem.MemorySelect3), Localized.Get(ResItem.MemorySelect4) })[UnityEngine.Random.Range(0, 4)] : Localized.Get(ResItem.MemoryFinished) : remainingInSeries == 1 ? CountActiveSeries() == 2 ? Localized.Get(ResItem.MemorySelectNextOne) : Localized.Get(ResItem.MemorySelectLastOne) : Localized.Get(ResItem.MemorySelectNextOnes)+" (" + remainingInSeries +")"), 20f, Color.green);
 						
 						lives += LifeGainPerFieldIfCorrect;
 						UpdateUI();
@@ -454,7 +454,7 @@ public sealed class MidnightBonusLevelControl : BonusLevelControlBase {
 						
 						RollbackActive();
 						string[] sentenses = new string[] { Localized.Get(ResItem.MemoryWrong1), Localized.Get(ResItem.MemoryWrong2), Localized.Get(ResItem.MemoryWrong3), Localized.Get(ResItem.MemoryWrong4) };
-						PrintScore(Camera.camera.ScreenToWorldPoint(new Vector3(Screen.width / 2f - 32f, Screen.height / 2f, PlatformSurfaceRadius)), sentenses[UnityEngine.Random.Range(0, 4)] +"\n"+ ((string[])new string[] { Localized.Get(ResItem.MemorySelect1), Localized.Get(ResItem.MemorySelect2), Localized.Get(ResItem.MemorySelect3), Localized.Get(ResItem.MemorySelect4) })[UnityEngine.Random.Range(0, 4)], 20f, Color.red);
+						PrintScore(Camera.camera.ScreenToWorldPoint(new Vector3(Screen.width / 2f - 32f, Screen.height / 2f, PlatformSurfaceRadius)), sentenses[UnityEngine.Random.Range(0, 4)] +"\n"+ (new string[] { Localized.Get(ResItem.MemorySelect1), Localized.Get(ResItem.MemorySelect2), Localized.Get(ResItem.MemorySelect3), Localized.Get(ResItem.MemorySelect4) })[UnityEngine.Random.Range(0, 4)], 20f, Color.red);
 						
 						PlaySound(SfxBuzzer, 0.5f);
 						memoryConsecutive = 0;
@@ -647,7 +647,7 @@ public sealed class MidnightBonusLevelControl : BonusLevelControlBase {
 		}
 		
 		// Hint task
-		PrintScore(Camera.camera.ScreenToWorldPoint(new Vector3(Screen.width / 2f - 32f, Screen.height / 2f, PlatformSurfaceRadius)), ((string[])new string[] { Localized.Get(ResItem.MemoryAttention1), Localized.Get(ResItem.MemoryAttention2), Localized.Get(ResItem.MemoryAttention3), Localized.Get(ResItem.MemoryAttention4) })[UnityEngine.Random.Range(0, 4)], 20f, Color.blue);
+		PrintScore(Camera.camera.ScreenToWorldPoint(new Vector3(Screen.width / 2f - 32f, Screen.height / 2f, PlatformSurfaceRadius)), (new string[] { Localized.Get(ResItem.MemoryAttention1), Localized.Get(ResItem.MemoryAttention2), Localized.Get(ResItem.MemoryAttention3), Localized.Get(ResItem.MemoryAttention4) })[UnityEngine.Random.Range(0, 4)], 20f, Color.blue);
 		
 		// Let character watch field for a while
 		timeout = LevelTime + 1.0f;
@@ -760,7 +760,7 @@ public sealed class MidnightBonusLevelControl : BonusLevelControlBase {
 		}
 		
 		// Enable GUI status display
-		PrintScore(Camera.camera.ScreenToWorldPoint(new Vector3(Screen.width / 2f - 32f, Screen.height / 2f, PlatformSurfaceRadius)), ((string[])new string[] { Localized.Get(ResItem.MemorySelect1), Localized.Get(ResItem.MemorySelect2), Localized.Get(ResItem.MemorySelect3), Localized.Get(ResItem.MemorySelect4) })[UnityEngine.Random.Range(0, 4)], 20f, Color.white);
+		PrintScore(Camera.camera.ScreenToWorldPoint(new Vector3(Screen.width / 2f - 32f, Screen.height / 2f, PlatformSurfaceRadius)), (new string[] { Localized.Get(ResItem.MemorySelect1), Localized.Get(ResItem.MemorySelect2), Localized.Get(ResItem.MemorySelect3), Localized.Get(ResItem.MemorySelect4) })[UnityEngine.Random.Range(0, 4)], 20f, Color.white);
 		
 		// Reset memory state
 		memoryFirst = -1;

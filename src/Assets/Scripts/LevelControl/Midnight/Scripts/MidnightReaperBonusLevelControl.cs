@@ -234,15 +234,15 @@ public sealed class MidnightReaperBonusLevelControl : BonusLevelControlBase
         for (int i = from; i != to; i += dir)
         {
             bool didSpawn = false;
-            Transform transform = Zombies[i];
-            if (!IsEntityEnabled(transform))
+            Transform zombie = Zombies[i];
+            if (!IsEntityEnabled(zombie))
             {
                 if ((MaxZombies < 0 || spawnedZombies <= MaxZombies) && 
                     CheckRandomEvent(EventCode.SpawnThief, SpawnTimeZombie) &&
                     !platformOverturned && !isInReaping)
                 {
-                    EnableEntity(transform);
-                    transform.localPosition = GraveSpawnPoints.Length > 0 ? GraveSpawnPoints[++graveSpawnPoint % GraveSpawnPoints.Length].localPosition : GetRandomPlatformSpawnPosition();
+                    EnableEntity(zombie);
+                    zombie.localPosition = GraveSpawnPoints.Length > 0 ? GraveSpawnPoints[++graveSpawnPoint % GraveSpawnPoints.Length].localPosition : GetRandomPlatformSpawnPosition();
                     didSpawn = true;
                     spawnedZombies++;
                 }
@@ -251,18 +251,18 @@ public sealed class MidnightReaperBonusLevelControl : BonusLevelControlBase
             else spawnedZombies++;
 
             Vector3 moveOutOfTree;
-            if (CheckTreeIntersection(transform.localPosition, out moveOutOfTree))
-                transform.localPosition += moveOutOfTree * 0.05f;
+            if (CheckTreeIntersection(zombie.localPosition, out moveOutOfTree))
+                zombie.localPosition += moveOutOfTree * 0.05f;
 
             if (isInReaping)
             {
                 switch (ZombiClasses[i])
                 {
-                    case 0: default: Animate(transform, SlowZombieAniShiver); break;
-                    case 1: Animate(transform, BigZombieAniShiver); break;
-                    case 2: Animate(transform, ThiefAniShiver); break;
+                    case 0: default: Animate(zombie, SlowZombieAniShiver); break;
+                    case 1: Animate(zombie, BigZombieAniShiver); break;
+                    case 2: Animate(zombie, ThiefAniShiver); break;
                 }
-                ApplyPlatformPhysics(transform);
+                ApplyPlatformPhysics(zombie);
             }
             else
             {
@@ -304,7 +304,7 @@ public sealed class MidnightReaperBonusLevelControl : BonusLevelControlBase
                         break;
                 }
                 speedFactor *= Mathf.Clamp(charEnergy/EnergyGainPerSoulCaught/4, 1f, 4);
-                BehaveLikeThiefNPC(transform, ref zombieSpeeds[i], ref zombieTargets[i],
+                BehaveLikeThiefNPC(zombie, ref zombieSpeeds[i], ref zombieTargets[i],
                     objectsMayGuide: new Vector3[0],
                     objectsAvoid: new Transform[] { RayOfRelease },
                     didSpawn: didSpawn,
@@ -335,9 +335,9 @@ public sealed class MidnightReaperBonusLevelControl : BonusLevelControlBase
         if (ReaperStrike)
         {
             ReaperStrike.localScale = new Vector3(0.01f, 0.1f, 0.01f);
-            Vector3 _3d = Character.localPosition;
-            _3d.y = GetPlatformSurface(_3d) - 1.5f;
-            ReaperStrike.localPosition = _3d;
+            Vector3 pos = Character.localPosition;
+            pos.y = GetPlatformSurface(pos) - 1.5f;
+            ReaperStrike.localPosition = pos;
             EnableEntity(ReaperStrike);
         }
 
@@ -384,8 +384,8 @@ public sealed class MidnightReaperBonusLevelControl : BonusLevelControlBase
         get
         {
             foreach (Transform[] collection in new Transform[][] { Zombies })
-                foreach (Transform transform in collection)
-                    yield return transform;
+                foreach (Transform entity in collection)
+                    yield return entity;
         }
     }
 
