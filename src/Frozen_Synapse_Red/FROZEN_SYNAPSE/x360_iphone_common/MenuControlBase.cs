@@ -89,7 +89,7 @@ public abstract class MenuControlBase : MonoBehaviour {
                 if (ButtonSwitchProfile) ButtonSwitchProfile.texture = ProfileNormalImage; break;
         }
         if (IsStandaloneScene && (ActivePopupChain.Count == 0 || ActivePopupChain[0] == this)) {
-			Application.targetFrameRate = 60;
+			Application.targetFrameRate = LevelControlBase.FrameRate;
 			Screen.sleepTimeout = SleepTimeout.NeverSleep;
 			Screen.autorotateToPortraitUpsideDown =
 			Screen.autorotateToPortrait =
@@ -109,11 +109,11 @@ public abstract class MenuControlBase : MonoBehaviour {
 			DownscaleAllSceneGuiTexturesAndGuiTextsIfNecessary(out uiDownScaleX, out uiDownScaleY, out uiDownScaleA);
 			LevelControlBase.TimedCacheState.UpdateState(false);
 		}
-		var num = Buttons.Length;
-		btnTime = new float[num];
-		btnOrigInset = new Rect[num];
-		btnOrigColor = new Color[num];
-		for (var i = 0; i < num; i++) {
+		var numButtons = Buttons.Length;
+		btnTime = new float[numButtons];
+		btnOrigInset = new Rect[numButtons];
+		btnOrigColor = new Color[numButtons];
+		for (var i = 0; i < numButtons; i++) {
 			btnTime[i] = 0;
 			btnOrigInset[i] = Buttons[i].pixelInset;
 			btnOrigColor[i] = Buttons[i].color;
@@ -489,8 +489,8 @@ public abstract class MenuControlBase : MonoBehaviour {
 		uiDownScaleY = Screen.height < ScreenDownscaleFromHeight ? Mathf.Clamp((float)Screen.height / ScreenMinHeight, 0.125f, 1) : 1;
 		uiDownScaleA = Mathf.Min(uiDownScaleX, uiDownScaleY);
 		if (uiDownScaleA < 1) {
-			var zbt = scope ? (UnityEngine.Object[])scope.GetComponentsInChildren<GUITexture>() : FindSceneObjectsOfType(typeof(GUITexture));
-			foreach (GUITexture tex in zbt) {
+			var guiTextures = scope ? (UnityEngine.Object[])scope.GetComponentsInChildren<GUITexture>() : FindSceneObjectsOfType(typeof(GUITexture));
+			foreach (GUITexture tex in guiTextures) {
 				if (!tex.texture || uiScaled.ContainsKey(tex.GetInstanceID()))
 					continue;
 				uiScaled.Add(tex.GetInstanceID(), true);
@@ -501,12 +501,12 @@ public abstract class MenuControlBase : MonoBehaviour {
 				tex.pixelInset = new Rect(adjX, adjY, adjWidth + 0.123f, adjHeight); // +0.123f seems to fix a linear filtering bug in Unity 3.3.2 (up to 3.4b1 at least) - or it maps increased screen space to reduced texture space
 				tex.texture.filterMode = FilterMode.Bilinear;
 			}
-			var gtp = scope ? (UnityEngine.Object[])scope.GetComponentsInChildren<GUIText>() : FindSceneObjectsOfType(typeof(GUIText));
+			var guiTexts = scope ? (UnityEngine.Object[])scope.GetComponentsInChildren<GUIText>() : FindSceneObjectsOfType(typeof(GUIText));
 			var Text14 = (Font)Resources.Load("Fonts/Text14", typeof(Font));
 			var Text20 = (Font)Resources.Load("Fonts/Text20", typeof(Font));
 			var Text24 = (Font)Resources.Load("Fonts/Text24", typeof(Font));
 			var Text30 = (Font)Resources.Load("Fonts/Text30", typeof(Font));
-			foreach (GUIText txt in gtp) {
+			foreach (GUIText txt in guiTexts) {
 				if (uiScaled.ContainsKey(txt.GetInstanceID()))
 					continue;
 				uiScaled.Add(txt.GetInstanceID(), true);

@@ -224,19 +224,19 @@ public class PlayMenuControl : MenuControlBase
 			}
 		}
 		
-		var version = (Level)(Mathf.Clamp(Mathf.RoundToInt((scrollPos.y - P) / H), 0,4) + 1);
+		var level = (Level)(Mathf.Clamp(Mathf.RoundToInt((scrollPos.y - P) / H), 0,4) + 1);
 
-		if (version != selectedLevel)
+		if (level != selectedLevel)
 		{
-			selectedLevel = version;
-			selectedLevelHighscoreTable = PlayerProfile.Current.GetHighscore(version).GetTable(false, /*validateBestRun: */true, /*decorateBest: */true);
+			selectedLevel = level;
+			selectedLevelHighscoreTable = PlayerProfile.Current.GetHighscore(level).GetTable(false, /*validateBestRun: */true, /*decorateBest: */true);
 			selectedLevelHighscoreTableIndex = 0;
 			
 			var bonusLevel = (Level)((int)selectedLevel + 6);
-			var tplp = PlayerProfile.Current.IsUnlocked(bonusLevel);
+			var bonusUnlocked = PlayerProfile.Current.IsUnlocked(bonusLevel);
 			selectedLevelBonusHighscoreTable = PlayerProfile.Current.GetHighscore(bonusLevel).GetTable(
 				/*bonusLevel: */ true, /*validateBestRun: */false, 
-				/*decorateBest: */tplp, /*onlyBest: */false);
+				/*decorateBest: */bonusUnlocked, /*onlyBest: */false);
 			
 			selectedLevelBonusHighscoreTableIndex = 0;
 			nextHighscoreTime = Time.time + 5f;

@@ -47,8 +47,6 @@ public class BestiaryMenuControl : MenuControlBase
 	protected int bestiary;
 	protected int bestiaryItem = -1;
 
-	private static Dictionary<string, int> br;
-
 	/// <summary>Indicates whether the bestiary menu came from the play menu, 
 	/// and will go back to the play menu on exit</summary>
 	public static bool CameFromPlayMenu = false;
@@ -78,7 +76,7 @@ public class BestiaryMenuControl : MenuControlBase
 		this.Showcase.localScale = new Vector3(RetinaScale, RetinaScale, RetinaScale);
 
 		Level FirstLevel = PlayerProfile.Current.RecentLevel;
-		if ((int)FirstLevel >= 7)
+		if ((int)FirstLevel >= (int)Level.Bonus1)
 		{
 			FirstLevel = (Level)((int)FirstLevel - 6);
 		}
