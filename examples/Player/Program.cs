@@ -102,8 +102,7 @@ public static class Program
 			int i = Array.IndexOf(buttons, b);
 			if (i < 0 || i >= actions.Length) continue;
 			action = actions[i];
-			var isEnabled = menuType.GetMethod("IsButtonEnabled", BindingFlags.Instance | BindingFlags.NonPublic);
-			enabled &= (bool)isEnabled.Invoke(menu, new object[] { b, action });
+			enabled &= (bool)menuType.GetMethod("IsButtonEnabled", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(menu, new object[] { b, action });
 		}
 		return enabled;
 	}

@@ -21,7 +21,6 @@ namespace UnityEngine
 		public Renderer renderer { get { return owner.renderer; } }
 		public Camera camera { get { return owner.camera; } }
 		public Animation animation { get { return owner.animation; } }
-		public AudioSource audio { get { return owner.audio; } }
 	}
 
 	public class Behaviour : Component
@@ -106,10 +105,10 @@ namespace UnityEngine
 				try { more = top.MoveNext(); }
 				catch (Exception e) { Debug.LogException(e); more = false; routines.Clear(); }
 				if (!more) { routines.Pop(); continue; }
-				object y = top.Current;
-				if (y is IEnumerator) { routines.Push((IEnumerator)y); continue; }
-				waitingFor = y;
-				if (y is WaitForSeconds) resumeAt = Time.time + ((WaitForSeconds)y).seconds;
+				object yielded = top.Current;
+				if (yielded is IEnumerator) { routines.Push((IEnumerator)yielded); continue; }
+				waitingFor = yielded;
+				if (yielded is WaitForSeconds) resumeAt = Time.time + ((WaitForSeconds)yielded).seconds;
 				return;
 			}
 			done = true;
